@@ -1,0 +1,112 @@
+using System;
+using ThumbnailServiceCommon;
+using ThumbnailServiceCommon.Settings;
+
+namespace ThumbnailServiceApplication.Settings
+{
+    /// <summary>
+    /// Parsing accepts only what bool.TryParse accepts, such as "true" or "False"; anything else
+    /// throws SettingFormatException.
+    /// </summary>
+    public class BooleanSetting : GenericSetting<bool>
+    {
+        protected override bool ParseValue(string value)
+        {
+            bool result;
+            if (!bool.TryParse(value, out result))
+            {
+                throw new SettingFormatException(this, value);
+            }
+            return result;
+        }
+
+        protected override bool ValidateValue(bool value)
+        {
+            return true;
+        }
+
+        internal override UIControlType ControlType
+        {
+            get
+            {
+                return UIControlType.CheckBox;
+            }
+        }
+    }
+
+    public class EnumSetting<T> : GenericSetting<T> where T : struct, IConvertible
+    {
+        public bool RenderAsComboBox { get; set; }
+
+        /// <summary>
+        /// Enum.Parse is case-sensitive here; unknown names raise ArgumentException, which is not
+        /// converted to SettingFormatException.
+        /// </summary>
+        protected override T ParseValue(string value)
+        {
+            try
+            {
+                return (T)Enum.Parse(typeof(T), value);
+            }
+            catch (FormatException)
+            {
+                throw new SettingFormatException(this, value);
+            }
+        }
+
+        /// <summary>
+        /// Any parsed value passes as long as T is an enum type.
+        /// </summary>
+        protected override bool ValidateValue(T value)
+        {
+            return typeof(T).IsEnum;
+        }
+
+        internal override UIControlType ControlType
+        {
+            get
+            {
+                return (RenderAsComboBox) ? UIControlType.ComboBox : UIControlType.RadioButton;
+            }
+        }
+    }
+
+    public class ExtensionsStringSetting : StringSetting
+    {
+        public ThumbnailWorker.DocumentType DocumentType { get; set; }
+
+        /// <summary>
+        /// Defaults per document type; an unhandled type throws, so each new DocumentType needs a
+        /// case here.
+        /// </summary>
+        protected override string GetDefaultValue()
+        {
+            switch (DocumentType)
+            {
+                case ThumbnailWorker.DocumentType.GdiImages:
+                    return "bmp; dib; jpg; jpe; jpeg; jfif; jif; jiff; png; gif; tif; tiff; pic; img; rgb; rgba; pcd; pcx; rle; wmf; emf; ";
+
+                case ThumbnailWorker.DocumentType.Html:
+                    return "html; htm;";
+
+                case ThumbnailWorker.DocumentType.Rfc822:
+                    return "eml; mht";
+
+                case ThumbnailWorker.DocumentType.AdobePdf:
+                    return "pdf;";
+
+                case ThumbnailWorker.DocumentType.OpenOfficeText:
+                    return "odt; doc; docx; docm; sxw; sdw; rtf; ";
+
+                case ThumbnailWorker.DocumentType.OpenOfficeSpreadsheet:
+                    return "ods; sxc; xls; xlc; xlm; xlw; sdc; csv; xlsb; xlsx; xlsm; ";
+
+                case ThumbnailWorker.DocumentType.SimpleText:
+                    return "txt; xml;";
+
+                default:
+                    throw new ArgumentOutOfRangeException();
+            }
+        }
+    }
+}

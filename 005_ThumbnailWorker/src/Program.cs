@@ -1,0 +1,48 @@
+using System;
+using System.Threading;
+using System.ServiceModel;
+using ThumbnailServiceCommon;
+using ThumbnailServiceCommon.ThumbnailWorker;
+using MAPILab.ExchangeUtils.MailPrintingLib;
+
+namespace ThumbnailWorker
+{
+    class Program
+    {
+        /// <summary>
+        /// Signalled by Exit(); Main blocks on it, so the process lives until a client calls Exit.
+        /// </summary>
+        internal static AutoResetEvent Exited = new AutoResetEvent(false);
+
+        static void Main(string[] args)
+        {
+            // args[0] is the pipe name suffix; without it there is no address to listen on.
+            if (args.Length == 0)
+            {
+                Console.WriteLine("Invalid arguments count.");
+                Environment.Exit(1);
+            }
+
+            var baseAddress = new Uri("net.pipe://localhost/" + args[0]);
+            var host = new ServiceHost(typeof(ThumbnailWorkerServer), baseAddress);
+
+            try
+            {
+                NetNamedPipeBinding binding = new NetNamedPipeBinding("netPipeBinding");
+                host.AddServiceEndpoint(typeof(ThumbnailServiceCommon.ThumbnailWorker.IThumbnailWorkerContract), binding, "ThumbnailWorker");
+
+                host.Open();
+
+                // Blocks the main thread while WCF serves calls on its own threads.
+                Exited.WaitOne();
+
+                host.Close();
+
+            }
+            finally{
+                // Dispose also runs when Open or binding setup throws.
+                if (host != null) { ((IDisposable)host).Dispose(); }
+            }
+        }
+    }
+}
