@@ -16,19 +16,19 @@ namespace ThumbnailWorker
 
         static void Main(string[] args)
         {
-            // args[0] is the pipe name suffix; without it there is no address to listen on.
+            // args[0] is the address path suffix; without it there is no address to listen on.
             if (args.Length == 0)
             {
                 Console.WriteLine("Invalid arguments count.");
                 Environment.Exit(1);
             }
 
-            var baseAddress = new Uri("net.pipe://localhost/" + args[0]);
+            var baseAddress = new Uri(string.Format("net.tcp://localhost:{0}/{1}", Utils.Port, args[0]));
             var host = new ServiceHost(typeof(ThumbnailWorkerServer), baseAddress);
 
             try
             {
-                NetNamedPipeBinding binding = new NetNamedPipeBinding("netPipeBinding");
+                NetTcpBinding binding = new NetTcpBinding("netPipeBinding");
                 host.AddServiceEndpoint(typeof(ThumbnailServiceCommon.ThumbnailWorker.IThumbnailWorkerContract), binding, "ThumbnailWorker");
 
                 host.Open();

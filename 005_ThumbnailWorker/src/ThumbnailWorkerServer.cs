@@ -197,7 +197,7 @@ namespace ThumbnailWorker
             switch (logType)
             {
                 case MAPILab.ExchangeUtils.MailPrintingLib.LogType.Info:
-                    return LogType.Info;
+                    return LogType.Information;
                 case MAPILab.ExchangeUtils.MailPrintingLib.LogType.Warning:
                     return LogType.Warning;
                 case MAPILab.ExchangeUtils.MailPrintingLib.LogType.Error:
@@ -235,9 +235,9 @@ namespace ThumbnailWorker
             switch (format)
             {
                 case MAPILab.ExchangeUtils.MailPrintingLib.ThumbnailFormat.Bitmap:
-                    return ThumbnailFormat.Bitmap;
+                    return ThumbnailFormat.PNG;
                 case MAPILab.ExchangeUtils.MailPrintingLib.ThumbnailFormat.Jpeg:
-                    return ThumbnailFormat.Jpeg;
+                    return ThumbnailFormat.JPEG;
                 default:
                     throw new ArgumentOutOfRangeException("format");
             }
@@ -318,7 +318,7 @@ namespace ThumbnailWorker
 
             return new ThumbnailSettings()
             {
-                Format = settings.Format,
+                Format = settings.Format == ThumbnailFormat.JPEG ? MAPILab.ExchangeUtils.MailPrintingLib.ThumbnailFormat.Jpeg : MAPILab.ExchangeUtils.MailPrintingLib.ThumbnailFormat.Bitmap,
                 KeepAspectRatio = settings.KeepAspectRatio,
                 Pages = PrintingSettings.PagesCollection.Parse(settings.Pages.ToString()),
                 ThumbHeight = settings.ThumbHeight,

@@ -9,6 +9,11 @@ namespace ThumbnailServiceCommon.ThumbnailWorker
     {
         public const string AddressName = "ThumbnailWorker";
 
+        /// <summary>
+        /// Loopback port of the worker's endpoint; one worker listens on it at a time.
+        /// </summary>
+        public const int Port = 8731;
+
         public static EndpointAddress GetEndpointAddress(string instanceName)
         {
             if(string.IsNullOrEmpty(instanceName))
@@ -16,14 +21,14 @@ namespace ThumbnailServiceCommon.ThumbnailWorker
                 throw new ArgumentException("instanceName is null or empty");
             }
 
-            return new EndpointAddress(string.Format("net.pipe://localhost/{0}/{1}", instanceName, AddressName));
+            return new EndpointAddress(string.Format("net.tcp://localhost:{0}/{1}/{2}", Port, instanceName, AddressName));
         }
 
         /// <summary>
         /// Reads the binding from an arbitrary config file instead of the running process's config,
         /// so both processes can share one file.
         /// </summary>
-        public static NetNamedPipeBinding GetPipeBinding(string configFilePath, string bindingName)
+        public static NetTcpBinding GetPipeBinding(string configFilePath, string bindingName)
         {
             if (string.IsNullOrEmpty(configFilePath))
             {
@@ -40,7 +45,7 @@ namespace ThumbnailServiceCommon.ThumbnailWorker
             return GetPipeBinding(group, bindingName);
         }
 
-        private static NetNamedPipeBinding GetPipeBinding(ServiceModelSectionGroup group, string name)
+        private static NetTcpBinding GetPipeBinding(ServiceModelSectionGroup group, string name)
         {
             if (group == null)
             {
@@ -52,9 +57,9 @@ namespace ThumbnailServiceCommon.ThumbnailWorker
                 throw new ArgumentException("name is null or empty");
             }
 
-            // Returns null instead of throwing when the file has no netNamedPipeBinding section or
+            // Returns null instead of throwing when the file has no netTcpBinding section or
             // no binding of that name.
-            var bindings = group.Bindings["netNamedPipeBinding"];
+            var bindings = group.Bindings["netTcpBinding"];
 
             if (bindings == null)
             {
@@ -66,8 +71,8 @@ namespace ThumbnailServiceCommon.ThumbnailWorker
                 // Names match case-insensitively; the first match wins.
                 if (binding.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
                 {
-                    var netNamedPipeBindingElement = (NetNamedPipeBindingElement)binding;
-                    var result = new NetNamedPipeBinding();
+                    var netNamedPipeBindingElement = (NetTcpBindingElement)binding;
+                    var result = new NetTcpBinding();
                     // Copies timeouts, quotas and security settings from the config element into a
                     // fresh binding.
                     netNamedPipeBindingElement.ApplyConfiguration(result);
