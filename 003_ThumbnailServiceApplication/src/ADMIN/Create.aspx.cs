@@ -5,7 +5,6 @@ using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebControls;
-using ThumbnailServiceApplication.Administration;
 
 namespace ThumbnailServiceApplication.ADMIN
 {

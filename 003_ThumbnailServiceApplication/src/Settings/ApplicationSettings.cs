@@ -19,7 +19,7 @@ namespace ThumbnailServiceApplication.Settings
 
         // THumbnails settings.
 
-        [SettingDefaultValue(ThumbnailFormat.Bitmap)]
+        [SettingDefaultValue(ThumbnailFormat.PNG)]
         EnumSetting<ThumbnailFormat> m_thumbFormat;
 
         /// <summary>
@@ -132,37 +132,37 @@ namespace ThumbnailServiceApplication.Settings
 
             m_pdfExtensionsSetting = GetOrRegisterSetting<ExtensionsStringSetting>(
                 SettingNames.PDFExtensionsString,
-                sett => sett.DocumentType = ThumbnailWorker.DocumentType.AdobePdf
+                sett => sett.DocumentType = ThumbnailServiceCommon.ThumbnailWorker.DocumentType.PDF
             );
 
             m_ooTextExtensionsSetting = GetOrRegisterSetting<ExtensionsStringSetting>(
                 SettingNames.OOTextExtensionsString,
-                sett => sett.DocumentType = ThumbnailWorker.DocumentType.OpenOfficeText
+                sett => sett.DocumentType = ThumbnailServiceCommon.ThumbnailWorker.DocumentType.OOText
             );
 
             m_ooSpreadsheetExtensionsSetting = GetOrRegisterSetting<ExtensionsStringSetting>(
                 SettingNames.OOSpreadsheetExtensionsString,
-                sett => sett.DocumentType = ThumbnailWorker.DocumentType.OpenOfficeSpreadsheet
+                sett => sett.DocumentType = ThumbnailServiceCommon.ThumbnailWorker.DocumentType.OOSpreadsheet
             );
 
             m_imageExtensionsSetting = GetOrRegisterSetting<ExtensionsStringSetting>(
                 SettingNames.ImageExtensionsString,
-                sett => sett.DocumentType = ThumbnailWorker.DocumentType.GdiImages
+                sett => sett.DocumentType = ThumbnailServiceCommon.ThumbnailWorker.DocumentType.Image
             );
 
             m_htmlExtensionsSetting = GetOrRegisterSetting<ExtensionsStringSetting>(
                 SettingNames.HtmlExtensionsString,
-                sett => sett.DocumentType = ThumbnailWorker.DocumentType.Html
+                sett => sett.DocumentType = ThumbnailServiceCommon.ThumbnailWorker.DocumentType.Html
             );
 
             m_rfc822ExtensionsSetting = GetOrRegisterSetting<ExtensionsStringSetting>(
                 SettingNames.Rfc822ExtensionsString,
-                sett => sett.DocumentType = ThumbnailWorker.DocumentType.Rfc822
+                sett => sett.DocumentType = ThumbnailServiceCommon.ThumbnailWorker.DocumentType.RFC822
             );
 
             m_simpleTextExtensionsSetting = GetOrRegisterSetting<ExtensionsStringSetting>(
                 SettingNames.SimpleTextExtensionsString,
-                sett => sett.DocumentType = ThumbnailWorker.DocumentType.SimpleText
+                sett => sett.DocumentType = ThumbnailServiceCommon.ThumbnailWorker.DocumentType.SimpleText
             );
 
             // Others

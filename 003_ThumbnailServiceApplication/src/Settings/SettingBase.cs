@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Reflection;
 using System.Web.UI;
 using Microsoft.SharePoint.Administration;
-using ThumbnailService.SYSTEM;
 
 namespace ThumbnailServiceApplication.Settings {
 

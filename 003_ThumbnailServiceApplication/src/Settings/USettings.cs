@@ -73,7 +73,7 @@ namespace ThumbnailServiceApplication.Settings
 
     public class ExtensionsStringSetting : StringSetting
     {
-        public ThumbnailWorker.DocumentType DocumentType { get; set; }
+        public ThumbnailServiceCommon.ThumbnailWorker.DocumentType DocumentType { get; set; }
 
         /// <summary>
         /// Defaults per document type; an unhandled type throws, so each new DocumentType needs a
@@ -83,25 +83,25 @@ namespace ThumbnailServiceApplication.Settings
         {
             switch (DocumentType)
             {
-                case ThumbnailWorker.DocumentType.GdiImages:
+                case ThumbnailServiceCommon.ThumbnailWorker.DocumentType.Image:
                     return "bmp; dib; jpg; jpe; jpeg; jfif; jif; jiff; png; gif; tif; tiff; pic; img; rgb; rgba; pcd; pcx; rle; wmf; emf; ";
 
-                case ThumbnailWorker.DocumentType.Html:
+                case ThumbnailServiceCommon.ThumbnailWorker.DocumentType.Html:
                     return "html; htm;";
 
-                case ThumbnailWorker.DocumentType.Rfc822:
+                case ThumbnailServiceCommon.ThumbnailWorker.DocumentType.RFC822:
                     return "eml; mht";
 
-                case ThumbnailWorker.DocumentType.AdobePdf:
+                case ThumbnailServiceCommon.ThumbnailWorker.DocumentType.PDF:
                     return "pdf;";
 
-                case ThumbnailWorker.DocumentType.OpenOfficeText:
+                case ThumbnailServiceCommon.ThumbnailWorker.DocumentType.OOText:
                     return "odt; doc; docx; docm; sxw; sdw; rtf; ";
 
-                case ThumbnailWorker.DocumentType.OpenOfficeSpreadsheet:
+                case ThumbnailServiceCommon.ThumbnailWorker.DocumentType.OOSpreadsheet:
                     return "ods; sxc; xls; xlc; xlm; xlw; sdc; csv; xlsb; xlsx; xlsm; ";
 
-                case ThumbnailWorker.DocumentType.SimpleText:
+                case ThumbnailServiceCommon.ThumbnailWorker.DocumentType.SimpleText:
                     return "txt; xml;";
 
                 default:

@@ -11,7 +11,8 @@ namespace ThumbnailServiceCommon.ThumbnailWorker
         PDF,
         OOText,
         OOSpreadsheet,
-        SimpleText
+        SimpleText,
+        Unsupported
     }
 
     /// <summary>
