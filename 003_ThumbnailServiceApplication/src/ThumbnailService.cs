@@ -387,6 +387,9 @@ namespace ThumbnailServiceApplication
 
             application.Update();     
 
+            // The trial is counted from the installation time stored here.
+            application.Settings.LicenseInfo = new LicenseInfo();
+
             ULS.Information(ULS.LogCategory.Application, "Web service application committed to database.");
 
             application.AddServiceEndpoint("http", SPIisWebServiceBindingType.Http);

@@ -197,7 +197,7 @@ namespace Microsoft.SharePoint.Administration
             DefaultServiceApplicationProxyGroup = new SPServiceApplicationProxyGroup(string.Empty);
         }
 
-        internal IEnumerable<SPPersistedObject> Objects { get { lock (m_objects) return m_objects.ToList(); } }
+        public IEnumerable<SPPersistedObject> Objects { get { lock (m_objects) return m_objects.ToList(); } }
 
         internal void Store(SPPersistedObject item)
         {

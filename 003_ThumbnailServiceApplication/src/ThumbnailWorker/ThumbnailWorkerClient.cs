@@ -110,15 +110,20 @@ namespace ThumbnailServiceApplication.ThumbnailWorker
             var watch = Stopwatch.StartNew();
             while (true)
             {
-                IThumbnailWorkerContract worker = factory.CreateChannel();
+                IThumbnailWorkerContract worker = null;
                 try
                 {
+                    worker = factory.CreateChannel();
                     worker.SubscribeEvents();
                     return worker;
                 }
-                catch (CommunicationException)
+                catch (Exception)
                 {
-                    ((IClientChannel)worker).Abort();
+                    if (worker != null)
+                    {
+                        ((IClientChannel)worker).Abort();
+                    }
+
                     if (process.HasExited || watch.ElapsedMilliseconds > ConnectTimeoutMilliseconds)
                     {
                         throw;

@@ -1,0 +1,85 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Web.Hosting;
+
+namespace FarmHost
+{
+    /// <summary>
+    /// Starts the host: the farm, its pages and the console all run in the ASP.NET application's
+    /// domain, so the pages see the same in-memory farm as the commands.
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var settings = new HostSettings
+            {
+                Port = int.Parse(ConfigurationManager.AppSettings["Port"] ?? "8080"),
+                Hive = Path.GetFullPath(ConfigurationManager.AppSettings["SharePointHive"] ?? "farm"),
+                ContentFolder = Path.GetFullPath(ConfigurationManager.AppSettings["ContentFolder"] ?? "example/content"),
+                ProgramFolder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\')
+            };
+            PrepareWebRoot(settings);
+            var host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", settings.WebRoot);
+            return host.Run(settings);
+        }
+
+        /// <summary>
+        /// The web application's folder: the site's files, the program in bin (ASP.NET loads it from
+        /// there), and the global resources the deployed solutions carry.
+        /// </summary>
+        static void PrepareWebRoot(HostSettings settings)
+        {
+            string root = settings.WebRoot;
+            Copy(Path.Combine(settings.ProgramFolder, "site"), root, "*");
+            Copy(settings.ProgramFolder, Path.Combine(root, "bin"), "*.dll");
+            Copy(settings.ProgramFolder, Path.Combine(root, "bin"), "*.exe");
+            Copy(Path.Combine(settings.ProgramFolder, "deploy/15/Config/AdminResources"), Path.Combine(root, "App_GlobalResources"), "*.resx");
+        }
+
+        static void Copy(string source, string target, string pattern)
+        {
+            if (!Directory.Exists(source))
+                return;
+            foreach (var file in Directory.GetFiles(source, pattern, SearchOption.AllDirectories))
+            {
+                string path = Path.Combine(target, file.Substring(source.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.Copy(file, path, true);
+            }
+        }
+    }
+
+    /// <summary>The host's object in the ASP.NET application's domain.</summary>
+    public class Host : MarshalByRefObject
+    {
+        /// <summary>Reads commands from this domain's console, so no argument crosses domains.</summary>
+        public int Run(HostSettings settings)
+        {
+            TextReader input = Console.In;
+            TextWriter output = Console.Out;
+            var farm = new Farm(settings);
+            var commands = new Commands(farm, output);
+            using (var server = new WebServer(settings))
+            {
+                output.WriteLine("Farm ready: {0} (site collection {1}), Central Administration {2}. Type help for the commands.",
+                    farm.WebApplication.GetResponseUri(Microsoft.SharePoint.Administration.SPUrlZone.Default), farm.Site.Url,
+                    farm.AdminWebApplication.GetResponseUri(Microsoft.SharePoint.Administration.SPUrlZone.Default));
+                while (true)
+                {
+                    output.Write("> ");
+                    output.Flush();
+                    string line = input.ReadLine();
+                    if (line == null || !commands.Execute(line))
+                        return 0;
+                }
+            }
+        }
+
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+    }
+}
