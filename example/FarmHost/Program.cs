@@ -11,13 +11,17 @@ namespace FarmHost
     /// </summary>
     public static class Program
     {
+        /// <summary>Each argument Key=Value overrides the setting of that key in the program's config.</summary>
         public static int Main(string[] args)
         {
+            var values = new System.Collections.Specialized.NameValueCollection(ConfigurationManager.AppSettings);
+            foreach (var arg in args)
+                values[arg.Substring(0, Math.Max(0, arg.IndexOf('=')))] = arg.Substring(arg.IndexOf('=') + 1);
             var settings = new HostSettings
             {
-                Port = int.Parse(ConfigurationManager.AppSettings["Port"] ?? "8080"),
-                Hive = Path.GetFullPath(ConfigurationManager.AppSettings["SharePointHive"] ?? "farm"),
-                ContentFolder = Path.GetFullPath(ConfigurationManager.AppSettings["ContentFolder"] ?? "example/content"),
+                Port = int.Parse(values["Port"] ?? "8080"),
+                Hive = Path.GetFullPath(values["SharePointHive"] ?? "farm"),
+                ContentFolder = Path.GetFullPath(values["ContentFolder"] ?? "example/content"),
                 ProgramFolder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\')
             };
             PrepareWebRoot(settings);
@@ -33,6 +37,7 @@ namespace FarmHost
         {
             string root = settings.WebRoot;
             Copy(Path.Combine(settings.ProgramFolder, "site"), root, "*");
+            Copy(Path.Combine(settings.ProgramFolder, "hive"), settings.Hive, "*");
             Copy(settings.ProgramFolder, Path.Combine(root, "bin"), "*.dll");
             Copy(settings.ProgramFolder, Path.Combine(root, "bin"), "*.exe");
             Copy(Path.Combine(settings.ProgramFolder, "deploy/15/Config/AdminResources"), Path.Combine(root, "App_GlobalResources"), "*.resx");

@@ -85,8 +85,8 @@ namespace ThumbnailServiceApplication.Settings
                                 ? string.Format(Consts.GetLocalizedString("LicenseSetting_TrialExpired"),
                                                 Consts.ServiceTypeName)
                                 : string.Format(Consts.GetLocalizedString("LicenseSetting_TrialDaysLeft"),
-                                                Consts.ServiceTypeName, info.TrialDaysLeft);
-                        m_lblBlack.Text = string.Format(Consts.GetLocalizedString("LicenseSetting_YouNeedLicenseForNServer"), info.DeployedServersCount);
+                                                info.TrialDaysLeft);
+                        m_lblBlack.Text = string.Format(Consts.GetLocalizedString("LicenseSetting_YouNeedLicenseForNServer"), info.Count, info.DeployedServersCount);
                         break;
 
                     case LicenseType.Server:

@@ -324,8 +324,11 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
                         var values = Enum.GetValues(enumType);
                         foreach (var value in values)
                         {
+                            // A fixed ID keeps the posted value equal to the rendered one on Mono, which
+                            // otherwise reads a postback against the unique ID.
                             var radioButton = new System.Web.UI.WebControls.RadioButton
                             {
+                                ID = value.ToString(),
                                 CssClass = AuthoringControlCssClass,
                                 GroupName = enumType.GUID.ToString()
                             };

@@ -29,6 +29,14 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
         }
 
         /// <summary>
+        /// Used by Mono's TreeView, which rebuilds the nodes of the view state through the default
+        /// constructor; Url and NodeType come from the view state.
+        /// </summary>
+        public UrlNode()
+        {
+        }
+
+        /// <summary>
         /// Used when the TreeView builds a node itself; Url and NodeType stay unset until view
         /// state is loaded.
         /// </summary>

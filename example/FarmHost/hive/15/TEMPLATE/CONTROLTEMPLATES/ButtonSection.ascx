@@ -1,0 +1,3 @@
+<%@ Control Language="C#" %>
+<%-- The host's button row separator. --%>
+<hr />
