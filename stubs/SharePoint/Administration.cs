@@ -251,6 +251,9 @@ namespace Microsoft.SharePoint.Administration
         public SPFeatureDefinitionCollection FeatureDefinitions { get; private set; }
 
         public SPFeatureCollection Features { get; private set; }
+
+        /// <summary>Custom field types deployed to the farm, by type name, with their field classes.</summary>
+        public Dictionary<string, Type> FieldTypes = new Dictionary<string, Type>();
     }
 
     public sealed class SPServer : SPPersistedObject

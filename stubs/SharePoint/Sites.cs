@@ -47,7 +47,17 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPUser
+    public class SPMember
+    {
+        public int ID { get; internal set; }
+    }
+
+    public class SPPrincipal : SPMember
+    {
+        public string Name { get; internal set; }
+    }
+
+    public class SPUser : SPPrincipal
     {
         internal SPUser(string loginName, bool isSiteAdmin)
         {
@@ -57,8 +67,6 @@ namespace Microsoft.SharePoint
         }
 
         public string LoginName { get; private set; }
-
-        public string Name { get; private set; }
 
         public bool IsSiteAdmin { get; private set; }
     }
@@ -239,8 +247,29 @@ namespace Microsoft.SharePoint
             Fields = new SPFieldCollection(null, this);
             Features = new SPFeatureCollection(this);
             AllProperties = new Hashtable();
+            Properties = new SPPropertyBag();
             CurrentUser = new SPUser(Environment.UserName, true);
+            SiteGroups = new SPGroupCollection();
+            EventReceivers = new SPEventReceiverDefinitionCollection();
+            ContentTypes = new SPContentTypeCollection(this);
+            if (parent == null)
+            {
+                ContentTypes.Add(new SPContentType(new SPContentTypeId("0x01"), ContentTypes, "Item"));
+                ContentTypes.Add(new SPContentType(new SPContentTypeId("0x0101"), ContentTypes, "Document"));
+            }
         }
+
+        public SPPropertyBag Properties { get; private set; }
+
+        public SPGroupCollection SiteGroups { get; private set; }
+
+        public SPEventReceiverDefinitionCollection EventReceivers { get; private set; }
+
+        /// <summary>The content types of this web (the root web holds Item and Document).</summary>
+        public SPContentTypeCollection ContentTypes { get; private set; }
+
+        /// <summary>The content types this web can use: its own and those of the webs above it.</summary>
+        public SPContentTypeCollection AvailableContentTypes { get { return IsRootWeb ? ContentTypes : m_site.Webs[0].ContentTypes; } }
 
         public Guid ID { get; private set; }
 
@@ -348,6 +377,7 @@ namespace Microsoft.SharePoint
             lock (m_lists)
                 m_lists.Add(list);
             SPList.OnListAdded(list);
+            m_web.EventReceivers.Fire(SPEventReceiverType.ListAdded, new SPListEventProperties(m_web, list));
             return list.ID;
         }
 
@@ -386,6 +416,30 @@ namespace Microsoft.SharePoint
             Fields = new SPFieldCollection(this, web);
             Fields.AddBuiltIn(SPBuiltInFieldId.ID, "ID", "ID", "Counter");
             Fields.AddBuiltIn(SPBuiltInFieldId.Title, "Title", "Title", "Text");
+            var parentType = web.AvailableContentTypes[new SPContentTypeId(baseType == SPBaseType.DocumentLibrary ? "0x0101" : "0x01")];
+            ContentTypes = new SPContentTypeCollection(web);
+            ContentTypes.Add(new SPContentType(new SPContentTypeId(parentType.Id + "00" + ID.ToString("N").ToUpperInvariant()), ContentTypes, parentType.Name));
+            Views = new SPViewCollection(this);
+            Views.Add(baseType == SPBaseType.DocumentLibrary ? "All Documents" : "All Items",
+                baseType == SPBaseType.DocumentLibrary ? new[] { "DocIcon", "LinkFilename", "Modified", "Editor" } : new[] { "LinkTitle" });
+        }
+
+        /// <summary>The list's own content types, each a child of a content type of its web.</summary>
+        public SPContentTypeCollection ContentTypes { get; private set; }
+
+        public SPViewCollection Views { get; private set; }
+
+        /// <summary>The list's folder: a library's is named after its title, a list's lies under "Lists".</summary>
+        public SPFolder RootFolder { get { return new SPFolder(this is SPDocumentLibrary ? ((SPDocumentLibrary)this).RootFolderName : "Lists/" + Title); } }
+
+        public string DefaultDisplayFormUrl { get { return string.Format("/_layouts/listform.aspx?PageType=4&ListId={0}", ID.ToString("B").ToUpperInvariant()); } }
+
+        public string DefaultEditFormUrl { get { return string.Format("/_layouts/listform.aspx?PageType=6&ListId={0}", ID.ToString("B").ToUpperInvariant()); } }
+
+        /// <summary>A document library takes content types of documents; another list the others.</summary>
+        public bool IsContentTypeAllowed(SPContentType contentType)
+        {
+            return contentType != null && contentType.Id.IsChildOf(new SPContentTypeId("0x0101")) == (BaseType == SPBaseType.DocumentLibrary);
         }
 
         internal static void OnListAdded(SPList list)
@@ -417,6 +471,19 @@ namespace Microsoft.SharePoint
         public void Update()
         {
         }
+    }
+
+    public class SPFolder
+    {
+        internal SPFolder(string url)
+        {
+            Url = url;
+        }
+
+        /// <summary>The folder's URL relative to its web.</summary>
+        public string Url { get; private set; }
+
+        public string Name { get { return Url.Substring(Url.LastIndexOf('/') + 1); } }
     }
 
     public class SPDocumentLibrary : SPList
@@ -567,6 +634,8 @@ namespace Microsoft.SharePoint
 
         public SPListItemVersionCollection Versions { get { return new SPListItemVersionCollection(m_versions); } }
 
+        public SPContentTypeId ContentTypeId { get { return ParentList.ContentTypes.First().Id; } }
+
         internal void AddVersion()
         {
             m_versions.Insert(0, new SPListItemVersion(string.Format("{0}.0", m_versions.Count + 1), SPFileLevel.Published));
@@ -582,6 +651,8 @@ namespace Microsoft.SharePoint
                         return ID;
                     case "FileLeafRef":
                         return File == null ? null : File.Name;
+                    case "File_x0020_Type":
+                        return File == null ? null : Path.GetExtension(File.Name).TrimStart('.');
                     case "EncodedAbsUrl":
                         return File == null ? null : Uri.EscapeUriString(ParentList.ParentWeb.Url + "/" + File.Url);
                 }
@@ -712,7 +783,25 @@ namespace Microsoft.SharePoint
 
         public bool Hidden { get; set; }
 
+        public bool Required { get; set; }
+
+        public bool? ShowInNewForm { get; set; }
+
+        public bool? ShowInEditForm { get; set; }
+
+        public bool? ShowInDisplayForm { get; set; }
+
+        /// <summary>The control that shows the field's value on a list form.</summary>
+        public virtual WebControls.BaseFieldControl FieldRenderingControl
+        {
+            get { return new WebControls.BaseFieldControl { FieldName = InternalName }; }
+        }
+
         public virtual void OnAdded(SPAddFieldOptions op)
+        {
+        }
+
+        public virtual void OnAddingToContentType(SPContentType contentType)
         {
         }
 
@@ -781,6 +870,20 @@ namespace Microsoft.SharePoint
         public bool ContainsField(string fieldName)
         {
             return TryGetField(fieldName) != null;
+        }
+
+        public bool ContainsFieldWithStaticName(string staticName)
+        {
+            return m_fields.Any(f => f.StaticName == staticName);
+        }
+
+        /// <summary>A new field of a type: a custom type registered in the farm gets its own field class.</summary>
+        public SPField CreateNewField(string typeName, string displayName)
+        {
+            Type fieldType;
+            if (SPFarm.Local.FieldTypes.TryGetValue(typeName, out fieldType))
+                return (SPField)Activator.CreateInstance(fieldType, this, typeName, displayName);
+            return new SPField(this, typeName, displayName);
         }
 
         public SPField GetFieldByInternalName(string internalName)

@@ -150,3 +150,63 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 }
+
+namespace Microsoft.SharePoint.WebControls
+{
+    /// <summary>Shows one field's value of a list item on a list form.</summary>
+    public class BaseFieldControl : Control
+    {
+        public string FieldName { get; set; }
+
+        /// <summary>The item the form shows; the host's form sets it.</summary>
+        public SPListItem ListItem { get; set; }
+
+        protected override void CreateChildControls()
+        {
+            var value = ListItem == null ? null : ListItem[FieldName];
+            Controls.Add(new LiteralControl(HttpUtility.HtmlEncode(Convert.ToString(value))));
+        }
+    }
+}
+
+namespace Microsoft.SharePoint.Search.Internal.WebControls
+{
+    using System.Linq;
+
+    /// <summary>
+    /// The search results web part: the items of the current web whose title or file name holds
+    /// the query (parameter k), in the host's result markup. With no match it writes a no-results
+    /// block instead of the results list.
+    /// </summary>
+    public class CoreResultsWebPart : WebPartPages.WebPart
+    {
+        protected override void RenderWebPart(HtmlTextWriter writer)
+        {
+            var context = SPContext.Current;
+            string query = (HttpContext.Current.Request.QueryString["k"] ?? string.Empty).Trim();
+            var results = context == null || query.Length == 0 ? new SPListItem[0] : context.Web.Lists
+                .SelectMany(list => list.Items)
+                .Where(item => (item.Title ?? string.Empty).IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0
+                    || (item.Name ?? string.Empty).IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0)
+                .ToArray();
+
+            writer.Write("<div class=\"srch-WPBody\">");
+            if (results.Length == 0)
+            {
+                writer.Write("<div class=\"srch-noresults\">No results matching your search were found.</div></div>");
+                return;
+            }
+            writer.Write("<div class=\"srch-results\">");
+            for (int i = 0; i < results.Length; i++)
+            {
+                var item = results[i];
+                string url = context.Web.Url + item.ParentList.DefaultDisplayFormUrl + "&ID=" + item.ID;
+                writer.Write("<span class=\"srch-Icon\" id=\"SRB_{0}_Icon\"><img alt=\"List Item\" src=\"/_layouts/images/icgen.gif\" /></span>", i + 1);
+                writer.Write("<span class=\"srch-Title2\"><span class=\"srch-Title3\"><a id=\"SRB_{0}_Title\" href=\"{1}\">{2}</a></span></span>",
+                    i + 1, HttpUtility.HtmlAttributeEncode(url), HttpUtility.HtmlEncode(item.Name));
+                writer.Write("<div class=\"srch-Metadata2\"><span class=\"srch-URL2\">{0}</span></div>", HttpUtility.HtmlEncode(url));
+            }
+            writer.Write("</div></div>");
+        }
+    }
+}

@@ -142,7 +142,7 @@ namespace CyriRel
 
                                                     if (spList.Fields.Cast<SPField>().Select(it => it.StaticName).Contains("CyriRel"))
                                                     {
-                                                        System.Threading.Thread.Sleep(milliseconds: 1000);
+                                                        System.Threading.Thread.Sleep(millisecondsTimeout: 1000);
                                                         page.Response.Redirect(url + "&ZENTETRACustomAction=true", false);
                                                     }
                                                 }

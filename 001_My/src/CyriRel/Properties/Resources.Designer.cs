@@ -48,6 +48,42 @@ namespace CyriRel.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to &lt;div class=&quot;cyrirel-preview&quot; id=&quot;cyrirel-preview-{0}&quot;&gt;&lt;/div&gt;.
+        /// </summary>
+        internal static string HtmlForRow {
+            get {
+                return ResourceManager.GetString("HtmlForRow", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to &lt;div class=&quot;cyrirel-preview-panel&quot; id=&quot;cyrirel-preview-panel&quot;&gt;&lt;/div&gt;.
+        /// </summary>
+        internal static string HtmlForRows {
+            get {
+                return ResourceManager.GetString("HtmlForRows", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to &lt;script type=&quot;text/javascript&quot;&gt;CyriRelSearchRows.push({{ index: {0}, preview: &quot;{1}&quot;, itemId: {2}, listId: &quot;{3}&quot;, contentTypeId: &quot;{4}&quot; }});&lt;/script&gt;.
+        /// </summary>
+        internal static string ScriptCodeForRow {
+            get {
+                return ResourceManager.GetString("ScriptCodeForRow", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to &lt;script type=&quot;text/javascript&quot;&gt;var CyriRelSearchRows = [];&lt;/script&gt;.
+        /// </summary>
+        internal static string ScriptCodeForRows {
+            get {
+                return ResourceManager.GetString("ScriptCodeForRows", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Row.
         /// </summary>
         internal static string Row {
@@ -57,7 +93,7 @@ namespace CyriRel.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Rows.
+        ///   Looks up a localized string similar to &lt;script type=&quot;text/javascript&quot;&gt;var CyriRelRows = window.CyriRelRows || {{ revision: &quot;{0}&quot;, rows: [], add: function (row) {{ this.rows.push(row); }} }};&lt;/script&gt;.
         /// </summary>
         internal static string Rows {
             get {
