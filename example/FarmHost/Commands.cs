@@ -23,7 +23,7 @@ namespace FarmHost
 
         public const string Help = @"Commands:
   solutions                                list the solutions and whether they are installed
-  install <solution> | uninstall <solution>
+  install <solution> | uninstall <solution> | upgrade <solution>
   features                                 list the features and where they are active
   activate <feature> [url] | deactivate <feature> [url]
   farm                                     show services, proxies, instances, applications, pools
@@ -31,6 +31,10 @@ namespace FarmHost
   thumbnails <document url> [png|jpeg width height keepaspect pages]
   available <document url> | oostatus | defaults
   createlist <title> [doc|custom]          create a list in the root web
+  lists                                    show the root web's lists with their columns and views
+  site                                     show the site columns, groups, Document content type links, receivers
+  webconfig                                show the web.config modifications in force on each web application
+  eventlog [n]                             show the last n entries of the Application event log
   item <document url>                      show an item's fields and the thumbnail files written for it
   items                                    list the document library's items with their urls
   log [n]                                  show the last n lines of the ULS log
@@ -107,6 +111,42 @@ namespace FarmHost
                     m_farm.Uninstall(Solution(args));
                     m_out.WriteLine("Uninstalled {0}.", Solution(args).Name);
                     break;
+                case "upgrade":
+                    m_farm.Upgrade(Solution(args));
+                    m_out.WriteLine("Upgraded {0}.", Solution(args).Name);
+                    break;
+                case "lists":
+                    foreach (var list in m_farm.Site.RootWeb.Lists)
+                    {
+                        m_out.WriteLine("{0} ({1}): columns {2}", list.Title, list.BaseType, string.Join(", ", list.Fields.Select(f => f.InternalName + ":" + f.TypeAsString)));
+                        foreach (var view in list.Views)
+                            m_out.WriteLine("  view {0}: {1}", view.Title, string.Join(", ", view.ViewFields.Cast<string>()));
+                    }
+                    break;
+                case "site":
+                    {
+                        var web = m_farm.Site.RootWeb;
+                        m_out.WriteLine("Site columns: {0}", string.Join(", ", web.Fields.Select(f => string.Format("{0}:{1} ({2}, group {3})", f.InternalName, f.TypeAsString, f.GetType().Name, f.Group))));
+                        m_out.WriteLine("Groups: {0}", string.Join(", ", web.SiteGroups.Select(g => g.Name)));
+                        m_out.WriteLine("Document content type links: {0}", string.Join(", ", web.ContentTypes[new SPContentTypeId("0x0101")].FieldLinks.Select(l => l.Name)));
+                        m_out.WriteLine("List event receivers: {0}", string.Join(", ", web.EventReceivers.Select(r => r.Type + " " + r.Class)));
+                        break;
+                    }
+                case "webconfig":
+                    foreach (var webApplication in new[] { m_farm.WebApplication, m_farm.AdminWebApplication })
+                    {
+                        m_out.WriteLine("{0}:", Describe(webApplication));
+                        foreach (var modification in webApplication.AppliedWebConfigModifications ?? new List<SPWebConfigModification>())
+                            m_out.WriteLine("  {0}", modification);
+                    }
+                    break;
+                case "eventlog":
+                    {
+                        var entries = new System.Diagnostics.EventLog("Application").Entries.Cast<System.Diagnostics.EventLogEntry>().ToList();
+                        foreach (var entry in entries.Skip(Math.Max(0, entries.Count - (args.Count > 0 ? int.Parse(args[0]) : 10))))
+                            m_out.WriteLine("{0:HH:mm:ss} {1} {2}: {3}", entry.TimeGenerated, entry.EntryType, entry.Source, entry.Message.Replace(Environment.NewLine, " | "));
+                        break;
+                    }
                 case "features":
                     foreach (var feature in m_farm.Solutions.SelectMany(s => s.Features))
                     {

@@ -42,6 +42,9 @@ namespace FarmHost
 
         /// <summary>Files the package puts in the hive's bin folders: folder under the hive, file names from the program folder.</summary>
         public Dictionary<string, string[]> BinFiles = new Dictionary<string, string[]>();
+
+        /// <summary>Custom field types the package's field type definitions declare: type name, field class.</summary>
+        public Dictionary<string, Type> FieldTypes = new Dictionary<string, Type>();
     }
 
     /// <summary>
@@ -82,7 +85,20 @@ namespace FarmHost
                     Library.AddFile(Path.GetFileName(file), File.ReadAllBytes(file));
             }
 
-            Solutions = new List<SolutionInfo> { ThumbnailSolution() };
+            Solutions = new List<SolutionInfo> { PreviewSolution(), ThumbnailSolution() };
+            SPList.ListAdded += AddListPages;
+            foreach (var list in Site.RootWeb.Lists)
+                AddListPages(list);
+        }
+
+        /// <summary>A document library's view page, at its folder's Forms/AllItems.aspx.</summary>
+        void AddListPages(SPList list)
+        {
+            if (!(list is SPDocumentLibrary))
+                return;
+            string folder = Path.Combine(Settings.WebRoot, list.RootFolder.Url, "Forms");
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(Settings.ProgramFolder, "site/_layouts/listview.aspx"), Path.Combine(folder, "AllItems.aspx"), true);
         }
 
         public HostSettings Settings { get; private set; }
@@ -100,6 +116,34 @@ namespace FarmHost
         static FeatureInfo Feature(string name, string id, SPFeatureScope scope, Type receiver)
         {
             return new FeatureInfo { Name = name, Definition = new SPFeatureDefinition(new Guid(id), name, scope, receiver) };
+        }
+
+        /// <summary>
+        /// The document preview solution: its site collection feature also registers the list
+        /// event receiver on the webs (the receiver element of its definition), and the package
+        /// declares the column's field type.
+        /// </summary>
+        static SolutionInfo PreviewSolution()
+        {
+            var solution = new SolutionInfo { Name = "CyriRel.wsp", Id = My.Consts.mApplicationSolutionId };
+            var site = Feature("InstallerWeb", "3c0b0d55-8f43-4d5e-9a3f-1a0e6f4b7c21", SPFeatureScope.Site, typeof(CyriRel.Features.InstallerWeb.InstallerWebEventReceiver));
+            var receiver = typeof(CyriRel.EventReceiver.EventReceiver);
+            site.Definition.ProvisionElements = feature =>
+            {
+                foreach (var web in ((SPSite)feature.Parent).AllWebs)
+                    web.EventReceivers.Add(SPEventReceiverType.ListAdded, receiver.Assembly.FullName, receiver.FullName);
+            };
+            site.Definition.UnprovisionElements = feature =>
+            {
+                foreach (var web in ((SPSite)feature.Parent).AllWebs)
+                    foreach (var definition in web.EventReceivers.Where(r => r.Class == receiver.FullName))
+                        web.EventReceivers.Remove(definition);
+            };
+            solution.Features.Add(site);
+            solution.Features.Add(Feature("InstallerWebApp", "7d2e4a61-0b3c-4f8e-8c1d-5e6f7a8b9c02", SPFeatureScope.WebApplication, typeof(CyriRel.Features.InstallerWebApp.InstallerWebAppEventReceiver)));
+            solution.Features.Add(Feature("InstallerWebApplication", "8e3f5b72-1c4d-4a9f-9d2e-6f7a8b9c0d13", SPFeatureScope.WebApplication, typeof(CyriRel.Features.InstallerWebApplication.InstallerWebApplicationEventReceiver)));
+            solution.FieldTypes[My.Consts.mFieldType] = typeof(CyriRel.FieldType);
+            return solution;
         }
 
         static SolutionInfo ThumbnailSolution()
@@ -145,6 +189,8 @@ namespace FarmHost
                     File.Copy(Path.Combine(Settings.ProgramFolder, file), Path.Combine(target, file), true);
             }
 
+            foreach (var fieldType in solution.FieldTypes)
+                SPFarm.Local.FieldTypes[fieldType.Key] = fieldType.Value;
             foreach (var feature in solution.Features)
                 SPFarm.Local.FeatureDefinitions.Add(feature.Definition);
             foreach (var feature in solution.Features.Where(f => f.Definition.Scope == SPFeatureScope.Farm))
@@ -164,8 +210,38 @@ namespace FarmHost
                         features.Remove(feature.Definition.Id);
                 SPFarm.Local.FeatureDefinitions.Remove(feature.Definition.Id);
             }
+            foreach (var fieldType in solution.FieldTypes)
+                SPFarm.Local.FieldTypes.Remove(fieldType.Key);
             spSolution.DeployedServers.Clear();
             spSolution.Delete();
+        }
+
+        /// <summary>
+        /// Upgrades a solution as its installer does: with the installer's Upgrade action written in
+        /// the root webs' properties, the active features are reactivated and upgraded.
+        /// </summary>
+        public void Upgrade(SolutionInfo solution)
+        {
+            if (SPFarm.Local.Solutions[solution.Id] == null)
+                throw new InvalidOperationException(solution.Name + " is not installed.");
+            var rootWebs = WebApplication.Sites.Select(s => s.RootWeb).ToList();
+            foreach (var web in rootWebs)
+                web.Properties[My.Consts.mInstallerActionKeyName] = My.InstallerActionKeyValue.Upgrade.ToString();
+            try
+            {
+                foreach (var feature in solution.Features.Where(f => f.Definition.Scope != SPFeatureScope.Farm))
+                    foreach (var features in FeatureScopes(feature.Definition.Scope).Where(f => f[feature.Definition.Id] != null).ToList())
+                    {
+                        features.Remove(feature.Definition.Id);
+                        features.Add(feature.Definition.Id);
+                        features.Upgrade(feature.Definition.Id, "Upgrade", null);
+                    }
+            }
+            finally
+            {
+                foreach (var web in rootWebs)
+                    web.Properties.Remove(My.Consts.mInstallerActionKeyName);
+            }
         }
 
         /// <summary>Every place a feature of the scope can be active.</summary>

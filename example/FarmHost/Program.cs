@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Web.Hosting;
 
 namespace FarmHost
@@ -25,6 +26,9 @@ namespace FarmHost
                 ProgramFolder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\')
             };
             PrepareWebRoot(settings);
+            // The event log (written by the document preview solution) is kept as files in the hive.
+            if (Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE") == null)
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(settings.Hive, "eventlog"));
             var host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", settings.WebRoot);
             return host.Run(settings);
         }
@@ -38,9 +42,26 @@ namespace FarmHost
             string root = settings.WebRoot;
             Copy(Path.Combine(settings.ProgramFolder, "site"), root, "*");
             Copy(Path.Combine(settings.ProgramFolder, "hive"), settings.Hive, "*");
-            Copy(settings.ProgramFolder, Path.Combine(root, "bin"), "*.dll");
-            Copy(settings.ProgramFolder, Path.Combine(root, "bin"), "*.exe");
+            CopyProgram(settings.ProgramFolder, Path.Combine(root, "bin"));
             Copy(Path.Combine(settings.ProgramFolder, "deploy/15/Config/AdminResources"), Path.Combine(root, "App_GlobalResources"), "*.resx");
+        }
+
+        /// <summary>This program and the assemblies it references from its folder, and no others.</summary>
+        static void CopyProgram(string folder, string bin)
+        {
+            Directory.CreateDirectory(bin);
+            var pending = new System.Collections.Generic.Queue<string>(new[] { typeof(Program).Assembly.GetName().Name });
+            var seen = new System.Collections.Generic.HashSet<string>();
+            while (pending.Count > 0)
+            {
+                string name = pending.Dequeue();
+                string path = new[] { ".dll", ".exe" }.Select(ext => Path.Combine(folder, name + ext)).FirstOrDefault(File.Exists);
+                if (!seen.Add(name) || path == null)
+                    continue;
+                File.Copy(path, Path.Combine(bin, Path.GetFileName(path)), true);
+                foreach (var reference in System.Reflection.Assembly.LoadFrom(path).GetReferencedAssemblies())
+                    pending.Enqueue(reference.Name);
+            }
         }
 
         static void Copy(string source, string target, string pattern)

@@ -30,6 +30,12 @@ namespace Microsoft.SharePoint
         /// <summary>The feature receiver class, or null for a feature without one.</summary>
         public Type ReceiverType { get; private set; }
 
+        /// <summary>What the feature's element files provision where it is activated, before its receiver runs.</summary>
+        public Action<SPFeature> ProvisionElements { get; set; }
+
+        /// <summary>What deactivation removes of the elements, after the receiver's FeatureDeactivating.</summary>
+        public Action<SPFeature> UnprovisionElements { get; set; }
+
         internal SPFeatureReceiver CreateReceiver()
         {
             return ReceiverType == null ? null : (SPFeatureReceiver)Activator.CreateInstance(ReceiverType);
@@ -170,6 +176,8 @@ namespace Microsoft.SharePoint
             var feature = new SPFeature(m_parent(), definition);
             lock (m_features)
                 m_features.Add(feature);
+            if (definition.ProvisionElements != null)
+                definition.ProvisionElements(feature);
             var receiver = definition.CreateReceiver();
             if (receiver != null)
             {
@@ -202,6 +210,8 @@ namespace Microsoft.SharePoint
             var receiver = feature.Definition.CreateReceiver();
             if (receiver != null)
                 receiver.FeatureDeactivating(new SPFeatureReceiverProperties(feature.Definition, feature));
+            if (feature.Definition.UnprovisionElements != null)
+                feature.Definition.UnprovisionElements(feature);
             lock (m_features)
                 m_features.Remove(feature);
         }

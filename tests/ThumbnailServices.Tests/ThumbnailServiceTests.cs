@@ -132,7 +132,8 @@ namespace ThumbnailServices.Tests
             var farm = Installed("photo.png", "three.pdf", "data.xyz");
             farm.Site.Features.Add(SiteFeature);
             farm.WebApplication.Features.Add(JobFeature);
-            farm.Library.Fields.Add(new SPField(farm.Library.Fields, "Text", "CyriRel"));
+            farm.Install(farm.FindSolution("CyriRel"));
+            farm.Site.Features.Add(farm.FindFeature("InstallerWeb").Definition.Id);
 
             farm.RunTimerJobs();
             var photo = FarmFixture.Item(farm, "photo.png");

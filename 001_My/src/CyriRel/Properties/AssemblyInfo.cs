@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+// The tests check the licence rules of My.Licensing.
+[assembly: InternalsVisibleTo("ThumbnailServices.Tests")]
