@@ -129,9 +129,10 @@ namespace FenmeBex.Installer.Executor
 
             Log.Write(LogLevel.Normal, StringConstants.LoadingAssembly, assemblyPath);
 
+            // AddHost rather than AddHostEvidence<T>, which Mono's runtime lacks.
             Evidence evidence = new Evidence();
-            evidence.AddHostEvidence(new Url(assemblyPath));
-            evidence.AddHostEvidence(new Zone(SecurityZone.MyComputer));
+            evidence.AddHost(new Url(assemblyPath));
+            evidence.AddHost(new Zone(SecurityZone.MyComputer));
 
             // The module is loaded from the mapped path. Its creator types must implement the same
             // IAppFormCreator that this process loaded, or the cast below fails.
