@@ -268,7 +268,7 @@ namespace FarmHost
                 case SPFeatureScope.Farm:
                     return SPFarm.Local.Features;
                 case SPFeatureScope.WebApplication:
-                    return (url != null && SPWebApplication.Lookup(new Uri(url)) != null ? SPWebApplication.Lookup(new Uri(url)) : WebApplication).Features;
+                    return ((url == null ? null : SPWebApplication.Lookup(new Uri(url))) ?? WebApplication).Features;
                 case SPFeatureScope.Site:
                     return new SPSite(url ?? Site.Url).Features;
                 default:

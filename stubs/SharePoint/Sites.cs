@@ -283,7 +283,14 @@ namespace Microsoft.SharePoint
 
         public SPSite Site { get { return new SPSite(m_site); } }
 
-        public string ServerRelativeUrl { get { return new Uri(Url + "/").AbsolutePath.TrimEnd('/').Length == 0 ? "/" : new Uri(Url + "/").AbsolutePath.TrimEnd('/'); } }
+        public string ServerRelativeUrl
+        {
+            get
+            {
+                string path = new Uri(Url + "/").AbsolutePath.TrimEnd('/');
+                return path.Length == 0 ? "/" : path;
+            }
+        }
 
         /// <summary>4 for a site in SharePoint 2010 user interface mode, 15 for 2013.</summary>
         public int UIVersion { get { return m_site.UIVersion; } set { m_site.UIVersion = value; } }

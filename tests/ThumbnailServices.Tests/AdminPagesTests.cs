@@ -35,8 +35,8 @@ namespace ThumbnailServices.Tests
 
                 string farm = host.Command("farm");
                 Assert.Contains("Application: ThumbnailServiceApplication 'Second'", farm);
-                Assert.Contains("Application proxy: ThumbnailServiceApplicationProxy 'Second' (", farm);
-                Assert.Contains("(default group)", farm.Substring(farm.IndexOf("Application proxy: ThumbnailServiceApplicationProxy 'Second'")).Split('\n')[0]);
+                string proxyLine = farm.Substring(farm.IndexOf("Application proxy: ThumbnailServiceApplicationProxy 'Second' (")).Split('\n')[0];
+                Assert.Contains("(default group)", proxyLine);
             }
         }
 
