@@ -83,7 +83,8 @@ namespace CyriRel
                                 // Force IE Version
                                 const string metaHttpEquivxUaCompatible = "X-UA-Compatible";
 
-                                var metaForceVersion = new HtmlMeta { HttpEquiv = metaHttpEquivxUaCompatible, Content = "IE = edge" };
+                                var metaForceVersion = new HtmlMeta { HttpEquiv = metaHttpEquivxUaCompatible, Content = "IE=edge" };
+                                var metaFound = false;
 
                                 for (var i = 0; i < page.Header.Controls.Count; i++)
                                     if (page.Header.Controls[i] is HtmlMeta)
@@ -93,8 +94,11 @@ namespace CyriRel
                                         if (meta.HttpEquiv.ToLower() == metaHttpEquivxUaCompatible.ToLower())
                                         {
                                             meta.Content = "IE=edge";
+                                            metaFound = true;
                                         }
                                     }
+
+                                if (!metaFound) page.Header.Controls.AddAt(0, metaForceVersion);
 
                                 var spForm = page.Form;
                                 var request = page.Request;
@@ -166,7 +170,8 @@ namespace CyriRel
 
                                             try
                                             {
-                                                var listsAndItemsArr = My.Shared.GetLists(spWeb)
+                                                // Read through the context web, with the visitor's own rights, not the elevated web.
+                                                var listsAndItemsArr = My.Shared.GetLists(SPContext.Current.Web)
                                                     .Where(spList => spList.Fields.ContainsFieldWithStaticName("CyriRel"))
                                                     .Select(spList => new { spList = spList, listGuid = spList.ID.ToString("B").ToUpper() })
                                                     .Select(e => new { spList = e.spList, listGuid = e.listGuid, listTitle = e.spList.Title })

@@ -18,7 +18,8 @@ namespace My
         public void SetVariables(StateBag viewState, T thisControl)
         {
             mViewStateParameterName = GetType().FullName;
-            var variablesGuid = Guid.NewGuid();
+            // A postback keeps the identifier of its view state, so its entry is replaced, not added.
+            var variablesGuid = Shared.TryParse<Guid>(GetVariablesGuid(viewState)) ?? Guid.NewGuid();
             var variablesGuidString = variablesGuid.ToString("N");
 
             viewState[mViewStateParameterName] = variablesGuidString;

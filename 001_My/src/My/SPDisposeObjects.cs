@@ -19,7 +19,7 @@ namespace My
     public static class SiteAndWebDispose
     {
         /// <summary>
-        /// Plain Dictionary with no lock; concurrent first access from two threads can corrupt it.
+        /// Shared by all request threads, so it is read and written under a lock on itself.
         /// </summary>
         private static Dictionary<int, SiteAndWebDisposeThread> mSitesAndWebsInThreads = new Dictionary<int, SiteAndWebDisposeThread>();
         private static SiteAndWebDisposeThread SiteAndWebDisposeThreadCurrentThread
@@ -28,11 +28,14 @@ namespace My
             {
                 // A thread's bucket is created lazily on its first Add or Dispose and is never
                 // removed from the dictionary.
-                if (!mSitesAndWebsInThreads.Keys.Contains(Thread.CurrentThread.ManagedThreadId))
+                lock (mSitesAndWebsInThreads)
                 {
-                    mSitesAndWebsInThreads[Thread.CurrentThread.ManagedThreadId] = new SiteAndWebDisposeThread();
+                    if (!mSitesAndWebsInThreads.Keys.Contains(Thread.CurrentThread.ManagedThreadId))
+                    {
+                        mSitesAndWebsInThreads[Thread.CurrentThread.ManagedThreadId] = new SiteAndWebDisposeThread();
+                    }
+                    return mSitesAndWebsInThreads[Thread.CurrentThread.ManagedThreadId];
                 }
-                return mSitesAndWebsInThreads[Thread.CurrentThread.ManagedThreadId];
             }
         }
 

@@ -32,8 +32,7 @@ namespace My
         /// <summary>
         /// Retries up to 11 attempts on SPException whose message contains "conflict", sleeping 100
         /// ms between them, about 1 s in all. Returns the last conflict exception, or null on
-        /// success or on any other SPException, which is swallowed; non-SPException errors
-        /// propagate.
+        /// success; any other error propagates.
         /// </summary>
         public static Exception TryUpdate(Action codeToRun)
         {
@@ -56,6 +55,7 @@ namespace My
                         }
                         continue;
                     }
+                    throw;
                 }
 
                 break;
@@ -66,7 +66,11 @@ namespace My
 
         public static void Update(SPView spObject)
         {
-            TryUpdate(() => spObject.Update());
+            Exception exception = TryUpdate(() => spObject.Update());
+            if (exception != null)
+            {
+                throw exception;
+            }
         }
 
         /// <summary>
@@ -75,7 +79,11 @@ namespace My
         /// <param name="spObject"></param>
         public static void Update(SPList spObject)
         {
-            TryUpdate(() => spObject.Update());
+            Exception exception = TryUpdate(() => spObject.Update());
+            if (exception != null)
+            {
+                throw exception;
+            }
         }
 
         public static class List
@@ -109,7 +117,8 @@ namespace My
 
                 int spListItemId = ItemAdd(webUUID, webGuid, listTitle, funcUpdateItem);
                 SPListItem result = null;
-                // The site and web opened here are not disposed in this method.
+                // The site and web opened here hold the returned item, so they are queued for
+                // SiteAndWebDispose.Dispose of this thread, not disposed in this method.
                 Shared.GetSiteAndWeb(webUUID, webGuid, out spSite, out spWeb);
                 result = Shared.GetListItem(Shared.GetList(spWeb, listTitle), spListItemId);
 
@@ -128,9 +137,9 @@ namespace My
                     try
                     {
                         bool conflict = false;
-                        // On a save conflict on the list update, the whole add repeats on reopened
-                        // objects every 100 ms with no retry limit. The item was already saved by
-                        // then, so each retry adds another item.
+                        int conflicts = 0;
+                        // On a save conflict on the list update, the saved item is updated again on
+                        // reopened objects every 100 ms, up to 10 times, instead of adding another.
                         while (true)
                         {
                             conflict = false;
@@ -142,7 +151,7 @@ namespace My
                                 // list.
                                 exceptionDescription = "spWeb=" + Shared.GetWebAbsoluteUrl(spWeb) + Environment.NewLine + "spList=" + spList.Title;
 
-                                SPListItem spListItem = null;
+                                SPListItem spListItem = spListItemId == -1 ? null : Shared.GetListItem(spList, spListItemId);
 
                                 if (spListItem == null)
                                 {
@@ -161,7 +170,7 @@ namespace My
                                 {
                                     // Matched by message text, so a localised message without the
                                     // English phrase is rethrown instead of retried.
-                                    if (exSPException.Message.ToLower().Contains("save conflict"))
+                                    if (exSPException.Message.ToLower().Contains("save conflict") && ++conflicts <= 10)
                                     {
                                         conflict = true;
                                     }
@@ -212,6 +221,7 @@ namespace My
                 int listItemId = spListItem.ID;
 
                 ItemUpdate(webUUID, webGuid, listTitle, listItemId, funcUpdateItem);
+                // Queued for SiteAndWebDispose.Dispose of this thread, as the reloaded item lives on them.
                 Shared.GetSiteAndWeb(webUUID, webGuid, out spSite, out spWeb);
                 spListItem = Shared.GetListItem(Shared.GetList(spWeb, listTitle), listItemId);
             }

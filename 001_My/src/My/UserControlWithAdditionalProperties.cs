@@ -28,9 +28,8 @@ namespace My
             get
             {
                 SPWeb spWeb = SPContext.Current.Web;
-                // Every read of this property switches unsafe updates on for the context web, so
-                // GET requests can write through it.
-                spWeb.AllowUnsafeUpdates = true;
+                // Unsafe updates are on only for a post that carries this farm's form digest.
+                spWeb.AllowUnsafeUpdates = Microsoft.SharePoint.Utilities.SPUtility.ValidateFormDigest();
                 return spWeb;
             }
         }

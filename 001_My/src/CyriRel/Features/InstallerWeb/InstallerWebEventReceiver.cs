@@ -75,6 +75,8 @@ namespace CyriRel.Features.InstallerWeb
             catch (Exception exc)
             {
                 My.Shared.LogOSWriteError("Can't " + (isActivate ? "activate" : "deactivate") + " site collection level feature.", spWebRoot, exc);
+                // A failed activation is not reported as done.
+                if (isActivate) throw;
             }
         }
 
@@ -167,6 +169,7 @@ namespace CyriRel.Features.InstallerWeb
                     });
                     spList.Update();
                 });
+                spWeb.Dispose();
             });
 
             // Links are matched by field name, while list columns above are matched by type
@@ -214,6 +217,7 @@ namespace CyriRel.Features.InstallerWeb
                             });
                         });
                     }
+                    spWeb.Dispose();
                 });
             }
         }
