@@ -22,9 +22,10 @@ namespace ThumbnailServiceApplication
         {
             return () =>
                        {
-                           // With tries of zero or less, the action is never run and nothing is
-                           // thrown.
-                           while (tries > 0)
+                           // Each invocation gets all its tries. With tries of zero or less, the
+                           // action is never run and nothing is thrown.
+                           var triesLeft = tries;
+                           while (triesLeft > 0)
                            {
                                try
                                {
@@ -32,8 +33,8 @@ namespace ThumbnailServiceApplication
                                }
                                catch
                                {
-                                   tries--;
-                                   if (tries <= 0)
+                                   triesLeft--;
+                                   if (triesLeft <= 0)
                                    {
                                        throw;
                                    }

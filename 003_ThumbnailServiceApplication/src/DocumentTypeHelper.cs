@@ -43,9 +43,9 @@ namespace ThumbnailServiceApplication
             // ArgumentException, and one that matches nothing throws FormatException.
             var extensionsSettings = Settings.AllSettings.OfType<ExtensionsStringSetting>();
             var extensionsParsers = extensionsSettings.Select(extSetting => new { extSetting, parser = new ExtensionsParser(extSetting.Value) });
-            // A name with no extension gives an empty extension, and Contains then throws instead
-            // of this method returning false.
-            var documentExtSettings = extensionsParsers.Where(a => a.parser.Contains(Path.GetExtension(fileName)));
+            // A name with no extension matches no setting.
+            var extension = Path.GetExtension(fileName);
+            var documentExtSettings = extensionsParsers.Where(a => extension.Length > 0 && a.parser.Contains(extension));
 
             // The first matching setting wins, so if two lists share an extension, the order of
             // AllSettings decides the type.

@@ -43,7 +43,7 @@ namespace ThumbnailServiceApplication
 
             // Read in 64 KB chunks until Read returns 0, so large files are never held in memory
             // whole.
-            Stream s = file.OpenBinaryStream();
+            using (Stream s = file.OpenBinaryStream())
             using (var outputStream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite,
                                                      FileShare.ReadWrite))
             {

@@ -22,7 +22,7 @@ namespace ThumbnailServiceApplication
                 throw new ArgumentNullException();
             }
 
-            Stream s = file.OpenBinaryStream();
+            using (Stream s = file.OpenBinaryStream())
             using (var fs = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
             {
                 var buffer = new byte[0x10000];

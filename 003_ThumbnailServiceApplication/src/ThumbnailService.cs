@@ -134,9 +134,9 @@ namespace ThumbnailServiceApplication
                 throw new NotSupportedException();
             }
 
-            // The service proxy is looked up by the given name. Unlike the overload below, a
-            // missing proxy is not created here, and the caller gets InvalidOperationException.
-            var serviceProxy = (ThumbnailServiceProxy)this.Farm.GetObject(name, this.Farm.Id, typeof(ThumbnailServiceProxy));
+            // The farm-wide service proxy is stored under an empty name. Unlike the overload below,
+            // a missing proxy is not created here, and the caller gets InvalidOperationException.
+            var serviceProxy = (ThumbnailServiceProxy)this.Farm.GetObject(string.Empty, this.Farm.Id, typeof(ThumbnailServiceProxy));
             if (serviceProxy == null)
             {
                 ULS.Medium(ULS.LogCategory.AppService, "ThumbnailServiceProxy does not exist in the farm.");

@@ -55,7 +55,7 @@ namespace ThumbnailServices.Tests
                 Assert.Contains("Trial license will expired in 30 days", page);
                 Assert.Contains("(Team Site)", page);
 
-                foreach (var invalid in new[] { new[] { "m_thumbWidth", "5" }, new[] { "m_pagesString", "1-2-3" }, new[] { "m_pdfExtensionsString", "" } })
+                foreach (var invalid in new[] { new[] { "m_thumbWidth", "5" }, new[] { "m_thumbHeight", "abc" }, new[] { "m_pagesString", "1-2-3" }, new[] { "m_pdfExtensionsString", "" } })
                 {
                     page = HostProcess.Post(url, new Dictionary<string, string> { { string.Format(Setting, invalid[0]), invalid[1] }, { UpdateButton, "OK" } }, out status, out location);
                     Assert.Equal(HttpStatusCode.OK, status);

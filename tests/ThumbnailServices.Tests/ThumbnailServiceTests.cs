@@ -53,6 +53,7 @@ namespace ThumbnailServices.Tests
             var serviceProxy = SPFarm.Local.ServiceProxies.GetValue<ThumbnailServiceProxy>();
             var applicationProxy = serviceProxy.ApplicationProxies.OfType<ThumbnailServiceApplicationProxy>().Single();
             Assert.Contains(applicationProxy, SPServiceApplicationProxyGroup.Default.Proxies);
+            Assert.Equal("Extra", ((IServiceAdministration)ThumbnailService.Local).CreateProxy("Extra", application, null).Name);
             Assert.True(File.Exists(Path.Combine(farm.Settings.WebRoot, "App_GlobalResources", "HarepointThumbnailServiceResources.resx")));
             Assert.Equal(SPObjectStatus.Online, application.Status);
 
@@ -73,7 +74,7 @@ namespace ThumbnailServices.Tests
         [Fact]
         public void ServiceCallsThroughTheClient()
         {
-            var farm = Installed("photo.png", "three.pdf", "notes.txt", "data.xyz");
+            var farm = Installed("photo.png", "three.pdf", "notes.txt", "data.xyz", "README");
             var client = Client(farm);
 
             var photo = client.GetThumbnails(FarmFixture.Url(farm, "photo.png"));
@@ -91,6 +92,7 @@ namespace ThumbnailServices.Tests
 
             Assert.True(client.IsThumbnailAvailable(FarmFixture.Url(farm, "three.pdf")));
             Assert.False(client.IsThumbnailAvailable(FarmFixture.Url(farm, "data.xyz")));
+            Assert.False(client.IsThumbnailAvailable(FarmFixture.Url(farm, "README")));
             Assert.ThrowsAny<ArgumentException>(() => client.GetThumbnails(FarmFixture.Url(farm, "data.xyz")));
             Assert.True(client.UpdateOOConnectionStatus());
             Assert.Equal("Format: PNG, Width: 300, Height: 400, KeepApectRatio: True, Pages: 1", client.GetDefaultSettings().ToString());

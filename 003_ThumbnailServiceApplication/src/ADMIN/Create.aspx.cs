@@ -78,7 +78,7 @@ namespace ThumbnailServiceApplication.ADMIN
                 {
                     var service = SPFarm.Local.Services.GetValue<ThumbnailService>();
                     var application = (ThumbnailServiceApplication)ThumbnailServiceApplication.Create(
-                        m_serviceAppName.Text,
+                        m_serviceAppName.Text.Trim(),
                         service,
                         ThumbnailServiceApplication.GetOrCreateApplicationPool(),
                         false);

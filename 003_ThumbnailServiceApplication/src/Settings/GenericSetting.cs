@@ -73,6 +73,14 @@ namespace ThumbnailServiceApplication.Settings {
             {
                 return false;
             }
+            catch (FormatException)
+            {
+                return false;
+            }
+            catch (OverflowException)
+            {
+                return false;
+            }
         }
 
 		public override object ValueAsObject

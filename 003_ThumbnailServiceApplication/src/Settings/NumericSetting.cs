@@ -17,7 +17,8 @@ namespace ThumbnailServiceApplication.Settings
 
         protected override bool ValidateValue(T value)
         {
-            NumericValidationAttribute attrib = GetAttribute<NumericValidationAttribute>();
+            NumericValidationAttribute attrib;
+            TryGetAttribute(out attrib);
             // Valid inside [Min, Max] inclusive or exactly equal to Irregular; no attribute means
             // any value.
             return (attrib == null) ||

@@ -71,8 +71,10 @@ namespace ThumbnailServiceApplication.TimerJob {
                             ULS.Medium(ULS.LogCategory.TimerJob, string.Format("Start processing library {0} of {1}. Title: {2}", k + 1, docLibraries.Length, item.Title));
                             ProcessDocumentLibrary(site, item, client, hash);
                         }
+                        web.Dispose();
                     }
                 }
+                site.Dispose();
             }
         }
 
@@ -108,7 +110,8 @@ namespace ThumbnailServiceApplication.TimerJob {
                     // Get document url
                     var url = (string)item[SPBuiltInFieldId.EncodedAbsUrl];
                     // Items skipped here are never added to the library descriptor, so their
-                    // existing image folders are deleted by DeleteOld.
+                    // existing image folders are deleted by DeleteOld; an item that fails is
+                    // recorded in the catch below and keeps its folder.
                     if (string.IsNullOrEmpty(url) || !client.IsThumbnailAvailable(url)) {
                         continue;
                     }
@@ -148,6 +151,7 @@ namespace ThumbnailServiceApplication.TimerJob {
                     item.SystemUpdate(false);
                 } catch (Exception ex) {
                     ULS.Error(ULS.LogCategory.TimerJob, ex);
+                    library.AddItem(item, settingsHash);
                 }
             }
 

@@ -50,8 +50,8 @@ namespace ThumbnailServiceApplication.TimerJob {
         }
 
         /// <summary>
-        /// Returns the label of the first published version in the item's version collection, or
-        /// "Unknown" when none is published.
+        /// Returns the label of the first published version in the item's version collection, else
+        /// that of its current draft, or "Unknown" when it has no version.
         /// </summary>
         private string GetSPListItemVersion(SPListItem item) {
             if (item == null) {
@@ -67,9 +67,9 @@ namespace ThumbnailServiceApplication.TimerJob {
                 }
             }
 
-            // Items with no published version all share this label, so changing such an item does
-            // not trigger a rebuild unless the settings hash changes.
-            return "Unknown";
+            // An item with only drafts is labelled by its current draft, so editing it triggers a
+            // rebuild.
+            return versionsCount > 0 ? itemVersions[0].VersionLabel : "Unknown";
         }
 
         public int DocumentID { get; private set; }
@@ -207,8 +207,8 @@ namespace ThumbnailServiceApplication.TimerJob {
                 }
 
                 // Compared case-insensitively. A descriptor read with a missing line has a null
-                // field here, and calling Equals on it throws.
-                return ItemVersion.Equals(other.ItemVersion, StringComparison.OrdinalIgnoreCase) && SettingsHash.Equals(other.SettingsHash, StringComparison.OrdinalIgnoreCase);
+                // field here, which differs from any value.
+                return string.Equals(ItemVersion, other.ItemVersion, StringComparison.OrdinalIgnoreCase) && string.Equals(SettingsHash, other.SettingsHash, StringComparison.OrdinalIgnoreCase);
             }
 
             public override int GetHashCode() {

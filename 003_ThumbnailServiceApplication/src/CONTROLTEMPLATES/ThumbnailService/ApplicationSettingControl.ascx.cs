@@ -124,7 +124,7 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
             // label text.
             get
             {
-                if (!string.IsNullOrEmpty(Setting.ErrorText)) return Setting.ErrorText;
+                if (Setting != null && !string.IsNullOrEmpty(Setting.ErrorText)) return Setting.ErrorText;
                 return string.Format(EmbeddedResources.HarepointThumbnailServiceResources.ApplicationControl_ValidationError, LabelText);
             }
         }

@@ -39,9 +39,10 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
             {
                 // Turning this off lets access denied errors reach the catch block here instead of
                 // being handled by SharePoint's own redirect. The old value is restored in
-                // finally.
+                // finally. The tree is read with the current user's rights, so its access and
+                // site-admin checks are the user's own.
                 SPSecurity.CatchAccessDeniedException = false;
-                SPSecurity.RunWithElevatedPrivileges(PopulateTree);
+                PopulateTree();
             }
             catch (Exception ex)
             {
@@ -83,6 +84,7 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
 
                     foreach (SPSite site in webApp.Sites)
                     {
+                        using (site)
                         try
                         {
                             var siteNode = UrlNode.Create(site);

@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Web;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -124,8 +125,9 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
                 }
                 catch (Exception ex)
                 {
-                    // A failed change is only logged; callers get no exception.
+                    // A failed change is logged and rethrown, so the caller does not take it as saved.
                     ULS.Medium(ULS.LogCategory.General, string.Format("Unable to {0} EnableThumbnailsSiteFeature. Error: {1} ", value ? "activate" : "deactivate", ex.Message));
+                    throw;
                 }
             }
         }
@@ -181,7 +183,7 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
                 builder.AppendFormat("     ({0})", webApplication.Name);
             }
 
-            Text = builder.ToString();
+            Text = HttpUtility.HtmlEncode(builder.ToString());
         }
 
         private void SetFromSiteCollection(SPSite siteCollection)
@@ -226,7 +228,8 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
                 isChildNodesShown = false;
             }
 
-            Text = string.Format("{0}    ({1})", siteCollection.Url, name);
+            // The tree writes Text as markup, so the title and messages are encoded.
+            Text = HttpUtility.HtmlEncode(string.Format("{0}    ({1})", siteCollection.Url, name));
             ShowCheckBox = isChildNodesShown;
         }
 
