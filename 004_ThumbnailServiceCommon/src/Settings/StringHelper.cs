@@ -95,7 +95,7 @@ namespace ThumbnailServiceCommon.Settings
 
             if (encodingType == EncodingType.EcmaScriptStringLiteralEncoding)
             {
-                formattingTemplate = formattingTemplate.Replace("{", "\\u007b;").Replace("}", "\\u007d;");
+                formattingTemplate = formattingTemplate.Replace("{", "\\u007b").Replace("}", "\\u007d");
 
             }
 
