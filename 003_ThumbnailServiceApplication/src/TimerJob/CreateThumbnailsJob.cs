@@ -138,9 +138,12 @@ namespace ThumbnailServiceApplication.TimerJob {
                     // The old folder is wiped only after GetThumbnails returns, so a failed
                     // service call leaves the previous images in place.
                     doc.ResetData();
-                    // A failed image save is logged as a warning, and the descriptor is still
-                    // written for whatever images did save.
+                    // A failed image save is logged as a warning, and the descriptor is then not
+                    // written, so the next run builds the document again.
                     thumbnails.ForEachAction(doc.AddAndSaveThumbnail).TryCatch(e => ULS.Warning(ULS.LogCategory.TimerJob, string.Format("Unable to save thumbnail. Error: {0}", e.Message))).Invoke();
+                    if (doc.ThumbnailUrls.Count() != thumbnails.Length) {
+                        throw new InvalidOperationException(string.Format("Not every thumbnail of {0} was saved.", item.DisplayName));
+                    }
                     ULS.Medium(ULS.LogCategory.TimerJob, "Saving descriptions.");
                     // Writing the descriptor marks the document as current, so later runs skip it
                     // until its version or the settings change.

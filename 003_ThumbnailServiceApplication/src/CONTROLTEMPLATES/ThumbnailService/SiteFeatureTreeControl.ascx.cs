@@ -141,8 +141,8 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
 
                 var siteNode = node as UrlNode;
                 // Only site collection nodes write the feature state; the web application and root
-                // checkboxes are ignored when saving.
-                if (siteNode != null && siteNode.NodeType == UrlNodeType.SiteCollection)
+                // checkboxes are ignored when saving, and so are sites shown to the user without one.
+                if (siteNode != null && siteNode.NodeType == UrlNodeType.SiteCollection && siteNode.ShowCheckBox == true)
                 {
                     siteNode.ThumbnailsFeatureEnabled = siteNode.Checked;
                 }
