@@ -32,7 +32,7 @@ namespace ThumbnailServiceApplication
 
         public ApplicationSettings Settings { get; private set; }
 
-        public bool TryDocumentGetTypeByFileName(string fileName, out DocumentType type)
+        public bool TryGetDocumentTypeByFileName(string fileName, out DocumentType type)
         {
             if (string.IsNullOrEmpty(fileName))
             {
@@ -67,7 +67,7 @@ namespace ThumbnailServiceApplication
             }
 
             DocumentType type;
-            if (TryDocumentGetTypeByFileName(fileName, out type))
+            if (TryGetDocumentTypeByFileName(fileName, out type))
             {
                 return type;
             }

@@ -66,22 +66,19 @@ namespace ThumbnailServiceApplication
 
             // An application with the same name under this service is reused. Only otherwise is a
             // new, non-default one created.
-            ThumbnailServiceApplication application =
-                Farm.GetObject(name, Id, serviceApplicationType) as ThumbnailServiceApplication ??
+            return Farm.GetObject(name, Id, serviceApplicationType) as ThumbnailServiceApplication ??
                 ThumbnailServiceApplication.Create(name, this, provisioningContext.IisWebServiceApplicationPool, false);
-            
-            return application;
         }
 
         internal ThumbnailServiceApplication
             CreateApplication(string name, bool checkIfExist, SPIisWebServiceApplicationPool applicationPool)
         {
             // The lookup runs before the empty-name fallback. With checkIfExist true, a null or
-            // empty name throws ArgumentException from GetWebApplicationByName instead of getting
+            // empty name throws ArgumentException from GetApplicationByName instead of getting
             // a generated name.
             if (checkIfExist)
             {
-                var app = GetWebApplicationByName(name);
+                var app = GetApplicationByName(name);
 
                 if (app != null)
                 {
@@ -93,7 +90,7 @@ namespace ThumbnailServiceApplication
             {
                 // The "N" format gives 32 hex digits without hyphens, so the name is
                 // "ThumbnailServiceApplication_" followed by those 32 characters.
-                name = "ThumbnailServiceApplication_" + (Guid.NewGuid().ToString("N"));
+                name = "ThumbnailServiceApplication_" + Guid.NewGuid().ToString("N");
             }
 
             var application = new ThumbnailServiceApplication(name, this, applicationPool);
@@ -144,10 +141,8 @@ namespace ThumbnailServiceApplication
             }
 
             // An existing application proxy with this name is returned as is.
-            var serviceApplicationProxy = serviceProxy.ApplicationProxies.GetValue<ThumbnailServiceApplicationProxy>(name) ??
-                                          new ThumbnailServiceApplicationProxy(name, serviceProxy, (ThumbnailServiceApplication)serviceApplication);
-
-            return serviceApplicationProxy;
+            return serviceProxy.ApplicationProxies.GetValue<ThumbnailServiceApplicationProxy>(name) ??
+                   new ThumbnailServiceApplicationProxy(name, serviceProxy, (ThumbnailServiceApplication)serviceApplication);
         }
 
         public SPServiceApplicationProxy CreateProxy(string name, bool checkIfExist, SPServiceApplication serviceApplication, SPServiceProvisioningContext provisioningContext)
@@ -232,7 +227,7 @@ namespace ThumbnailServiceApplication
         public override SPAdministrationLink GetCreateApplicationLink(Type serviceApplicationType)
         {
             // Gives "/_admin/ThumbnailService/Create2013.aspx" for every application type.
-            return new SPAdministrationLink(string.Format("/_admin/{0}/{1}", "ThumbnailService", "Create2013.aspx"));
+            return new SPAdministrationLink(string.Format("/_admin/{0}/{1}", Consts.ServiceFolderName, Consts.CreatePageName));
         }
 
         #region Properties
@@ -285,12 +280,12 @@ namespace ThumbnailServiceApplication
         }
         #endregion
 
-        internal ThumbnailServiceApplication GetWebApplicationById(Guid applicationId)
+        internal ThumbnailServiceApplication GetApplicationById(Guid applicationId)
         {
             return this.Applications.GetValue<ThumbnailServiceApplication>(applicationId);
         }
 
-        internal ThumbnailServiceApplication GetWebApplicationByName(string applicationName)
+        internal ThumbnailServiceApplication GetApplicationByName(string applicationName)
         {
             // Empty names are rejected here, while lookup by id takes any Guid.
             if (string.IsNullOrEmpty(applicationName))
@@ -436,7 +431,7 @@ namespace ThumbnailServiceApplication
 
         public override Version ApplicationVersion
         {
-            get { return new Version("1.2.2371.980"); }
+            get { return new Version(Consts.ApplicationVersionString); }
         }
 
         public override SPAdministrationLink ManageLink
@@ -446,7 +441,7 @@ namespace ThumbnailServiceApplication
                 // For example, an Id of 8c2f… gives
                 // "/_admin/ThumbnailService/Manage2013.aspx?Id=8c2f…", with the Guid in its
                 // default hyphenated form.
-                return new SPAdministrationLink(string.Format("/_admin/{0}/{1}?Id={2}", "ThumbnailService", "Manage2013.aspx", this.Id));
+                return new SPAdministrationLink(string.Format("/_admin/{0}/{1}?Id={2}", Consts.ServiceFolderName, Consts.ManagePageName, this.Id));
             }
         }
         #endregion
@@ -559,7 +554,7 @@ namespace ThumbnailServiceApplication
                     DocumentTypeHelper docTypeHelper = new DocumentTypeHelper(Settings);
 
                     DocumentType docType;
-                    if (docTypeHelper.TryDocumentGetTypeByFileName(file.Name, out docType))
+                    if (docTypeHelper.TryGetDocumentTypeByFileName(file.Name, out docType))
                     {
                         return true;
                     }
@@ -678,12 +673,12 @@ namespace ThumbnailServiceApplication
 
         internal static ThumbnailServiceApplication GetApplicationById(Guid applicationId)
         {
-            return ThumbnailService.Local.GetWebApplicationById(applicationId);
+            return ThumbnailService.Local.GetApplicationById(applicationId);
         }
 
         internal static ThumbnailServiceApplication GetApplicationByName(string name)
         {
-            return ThumbnailService.Local.GetWebApplicationByName(name);
+            return ThumbnailService.Local.GetApplicationByName(name);
         }
         #endregion
 
@@ -731,9 +726,7 @@ namespace ThumbnailServiceApplication
                 return applicationPool;
             }
 
-            applicationPool = CreateApplicationPool();
-
-            return applicationPool;
+            return CreateApplicationPool();
         }
 
         /// <summary>
@@ -791,8 +784,7 @@ namespace ThumbnailServiceApplication
         }
 
         /// <summary>
-        /// A non-public static GetInstance(SPFarm, string) is called through reflection. The pool
-        /// name here must match the one in CreateApplicationPool.
+        /// A non-public static GetInstance(SPFarm, string) is called through reflection.
         /// </summary>
         private static SPIisWebServiceApplicationPool GetApplicationPool()
         {
@@ -802,7 +794,7 @@ namespace ThumbnailServiceApplication
             ULS.Medium(ULS.LogCategory.General, "Getting application pool.");
 
             // Null means no pool with this name exists in the farm.
-            object result = method.Invoke(null, new object[] { SPFarm.Local, "HarePointDocumentThumbnailServiceAppPool" });
+            object result = method.Invoke(null, new object[] { SPFarm.Local, Consts.ApplicationPoolName });
 
             if (result != null)
             {
@@ -824,7 +816,7 @@ namespace ThumbnailServiceApplication
 
             ULS.Medium(ULS.LogCategory.General, "Creating application pool.");
 
-            SPIisWebServiceApplicationPool applicationPool = (SPIisWebServiceApplicationPool)method.Invoke(null, new object[] { SPFarm.Local, "HarePointDocumentThumbnailServiceAppPool", account });
+            SPIisWebServiceApplicationPool applicationPool = (SPIisWebServiceApplicationPool)method.Invoke(null, new object[] { SPFarm.Local, Consts.ApplicationPoolName, account });
 
             // The new pool is persisted before it is returned.
             applicationPool.Update();

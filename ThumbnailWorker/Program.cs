@@ -29,7 +29,7 @@ namespace ThumbnailWorker
             try
             {
                 NetTcpBinding binding = new NetTcpBinding("netPipeBinding");
-                host.AddServiceEndpoint(typeof(ThumbnailServiceCommon.ThumbnailWorker.IThumbnailWorkerContract), binding, "ThumbnailWorker");
+                host.AddServiceEndpoint(typeof(IThumbnailWorkerContract), binding, "ThumbnailWorker");
 
                 host.Open();
 

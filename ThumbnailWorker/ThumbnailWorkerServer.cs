@@ -87,11 +87,7 @@ namespace ThumbnailWorker
 
                 // Converted while still inside the try, so conversion errors are logged and
                 // OpenOffice is still killed afterwards.
-                var thumbnailArray = mplThumbnails.Select(MPLToServiceThumbnail).ToArray();
-
-                return thumbnailArray;
-
-
+                return mplThumbnails.Select(MPLToServiceThumbnail).ToArray();
             }
             catch (Exception ex)
             {

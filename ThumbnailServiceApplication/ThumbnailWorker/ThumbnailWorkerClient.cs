@@ -59,7 +59,7 @@ namespace ThumbnailServiceApplication.ThumbnailWorker
                 {
                     var factory = new DuplexChannelFactory<IThumbnailWorkerContract>(
                         new InstanceContext(new WorkerEventsLogger()),
-                        Utils.GetPipeBinding(workerPath + ".config", BindingName),
+                        Utils.GetTcpBinding(workerPath + ".config", BindingName),
                         Utils.GetEndpointAddress(instanceName));
                     try
                     {

@@ -32,7 +32,7 @@ namespace ThumbnailServiceCommon.Settings
         /// </summary>
         public static SettingUIControlAttribute GetAttribute(Enum enumValue)
         {
-            var info = enumValue.GetType().GetMember((enumValue.ToString()));
+            var info = enumValue.GetType().GetMember(enumValue.ToString());
             if (info.Length == 0)
             {
                 return null;

@@ -10,17 +10,13 @@ namespace ThumbnailServiceCommon.Settings
     internal class StringHelper
     {
         internal static string GetString(string id)
-
         {
             return GetString(id, EncodingType.NoEncoding);
-
         }
 
         internal static string GetString(string id, params object[] args)
-
         {
             return GetString(id, EncodingType.NoEncoding, args);
-
         }
 
         /// <summary>
@@ -59,52 +55,42 @@ namespace ThumbnailServiceCommon.Settings
                     case EncodingType.EcmaScriptStringLiteralEncoding:
                         source = SPHttpUtility.EcmaScriptStringLiteralEncode(source);
                         break;
-
                 }
 
                 // After encoding, remaining braces are escaped so the result cannot be fed to
                 // String.Format again as a template.
                 return ReplaceFormattingBraces(source, encodingType);
-
             }
             catch (Exception ex)
             {
                 throw new InvalidOperationException(string.Format(System.Globalization.CultureInfo.InvariantCulture, "Failed to load or format string Id {0} for culture {1}: {2}", id, System.Globalization.CultureInfo.CurrentUICulture.Name, ex), ex);
-
             }
 
         }
 
         internal static string ReplaceFormattingBraces(string src, EncodingType encodingType)
-
         {
             if (string.IsNullOrEmpty(src))
             {
                 return src;
-
             }
 
-            string formattingTemplate = src;
             if (encodingType == EncodingType.HtmlEncoding || encodingType == EncodingType.HtmlEncodingAllowSimpleTextFormatting)
             {
                 // HtmlEncodingAllowSimpleTextFormatting gets only this brace escaping;
                 // SPHttpUtility.HtmlEncode is not applied to it.
-                return formattingTemplate.Replace("{", "&#123;").Replace("}", "&#125;");
-
+                return src.Replace("{", "&#123;").Replace("}", "&#125;");
             }
 
             if (encodingType == EncodingType.EcmaScriptStringLiteralEncoding)
             {
-                formattingTemplate = formattingTemplate.Replace("{", "\\u007b").Replace("}", "\\u007d");
-
+                return src.Replace("{", "\\u007b").Replace("}", "\\u007d");
             }
 
-            return formattingTemplate;
-
+            return src;
         }
 
         internal enum EncodingType
-
         {
             NoEncoding,
             HtmlEncoding,
@@ -114,7 +100,6 @@ namespace ThumbnailServiceCommon.Settings
             ///</summary>
             HtmlEncodingAllowSimpleTextFormatting,
             EcmaScriptStringLiteralEncoding
-
         }
         private static readonly ResourceManager s_resourceManager;
 
@@ -127,16 +112,12 @@ namespace ThumbnailServiceCommon.Settings
             Assembly thisAssembly = typeof(StringHelper).Assembly;
 
             s_resourceManager = new ResourceManager(String.Format("{0}.Settings.SettingsUI", thisAssembly.GetName().Name), thisAssembly);
-
         }
         internal static string GetLocalizedString(string source)
-
         {
-
             // Needs an ASP.NET host with the global resource file; the cast gives null when the
             // key is absent.
             return (string)HttpContext.GetGlobalResourceObject("HarepointThumbnailServiceResources", source);
-
         }
 
     }

@@ -28,7 +28,7 @@ namespace ThumbnailServiceCommon.ThumbnailWorker
         /// Reads the binding from an arbitrary config file instead of the running process's config,
         /// so both processes can share one file.
         /// </summary>
-        public static NetTcpBinding GetPipeBinding(string configFilePath, string bindingName)
+        public static NetTcpBinding GetTcpBinding(string configFilePath, string bindingName)
         {
             if (string.IsNullOrEmpty(configFilePath))
             {
@@ -42,10 +42,10 @@ namespace ThumbnailServiceCommon.ThumbnailWorker
             var fileMap = new ExeConfigurationFileMap { ExeConfigFilename = configFilePath };
             var config = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
             var group = ServiceModelSectionGroup.GetSectionGroup(config);
-            return GetPipeBinding(group, bindingName);
+            return GetTcpBinding(group, bindingName);
         }
 
-        private static NetTcpBinding GetPipeBinding(ServiceModelSectionGroup group, string name)
+        private static NetTcpBinding GetTcpBinding(ServiceModelSectionGroup group, string name)
         {
             if (group == null)
             {
@@ -71,11 +71,11 @@ namespace ThumbnailServiceCommon.ThumbnailWorker
                 // Names match case-insensitively; the first match wins.
                 if (binding.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
                 {
-                    var netNamedPipeBindingElement = (NetTcpBindingElement)binding;
+                    var bindingElement = (NetTcpBindingElement)binding;
                     var result = new NetTcpBinding();
                     // Copies timeouts, quotas and security settings from the config element into a
                     // fresh binding.
-                    netNamedPipeBindingElement.ApplyConfiguration(result);
+                    bindingElement.ApplyConfiguration(result);
                     return result;
                 }
             }

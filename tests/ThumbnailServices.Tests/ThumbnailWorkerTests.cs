@@ -38,7 +38,7 @@ namespace ThumbnailServices.Tests
             string name = "test" + Guid.NewGuid().ToString("N");
             m_process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + name) { UseShellExecute = false });
             m_factory = new DuplexChannelFactory<IThumbnailWorkerContract>(new InstanceContext(m_sink),
-                Utils.GetPipeBinding(exe + ".config", "netPipeBinding"), Utils.GetEndpointAddress(name));
+                Utils.GetTcpBinding(exe + ".config", "netPipeBinding"), Utils.GetEndpointAddress(name));
             for (int i = 0; ; i++)
             {
                 try
