@@ -23,8 +23,8 @@ namespace ThumbnailServiceApplication
         }
 
         public const string HTMLDefaultExtensions = "html; htm;";
-        public const string RFC822DefaultExtenstions = "eml; mht";
-        public const string PDFDefaultExtenstions = "pdf;";
+        public const string RFC822DefaultExtensions = "eml; mht";
+        public const string PDFDefaultExtensions = "pdf;";
         public const string ImageDefaultExtensions = "bmp; dib; jpg; jpe; jpeg; jfif; jif; jiff; png; gif; tif; tiff; pic; img; rgb; rgba; pcd; pcx; rle; wmf; emf; ";
         public const string OOTextDefaultExtensions = "odt; doc; docx; docm; sxw; sdw; rtf; ";
         public const string OOSpreadsheetDefaultExtensions = "ods; sxc; xls; xlc; xlm; xlw; sdc; csv; xlsb; xlsx; xlsm; ";

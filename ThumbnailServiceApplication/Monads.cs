@@ -22,7 +22,6 @@ namespace ThumbnailServiceApplication
             return (o == null) ? defaultValue : evaluator(o);
         }
 
-
         /// <summary>
         /// Throws the exception built by error when the input is null.
         /// </summary>

@@ -12,7 +12,7 @@ namespace ThumbnailServiceApplication {
     /// writes to the trace and event logs.
     /// </summary>
     public class ULS : SPDiagnosticsServiceBase {
-        private const string LogAreaName = "HarePoint Thumbnailer";
+        private const string LogAreaName = Consts.ULSLogArea;
 
         public ULS() : base(LogAreaName, SPFarm.Local) {}
 

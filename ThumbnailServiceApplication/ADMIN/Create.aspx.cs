@@ -77,7 +77,7 @@ namespace ThumbnailServiceApplication.ADMIN
                 try
                 {
                     var service = SPFarm.Local.Services.GetValue<ThumbnailService>();
-                    var application = (ThumbnailServiceApplication)ThumbnailServiceApplication.Create(
+                    var application = ThumbnailServiceApplication.Create(
                         m_serviceAppName.Text.Trim(),
                         service,
                         ThumbnailServiceApplication.GetOrCreateApplicationPool(),

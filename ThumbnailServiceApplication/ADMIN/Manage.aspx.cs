@@ -14,6 +14,8 @@ namespace ThumbnailServiceApplication.ADMIN
 
     using Licensing;
 
+    using Settings;
+
     public partial class Manage : LayoutsPageBase
     {
         #region Private data
@@ -77,21 +79,21 @@ namespace ThumbnailServiceApplication.ADMIN
         /// </summary>
         private void RegisterApplicationSettings()
         {
-            RegisterApplicationSetting((ApplicationSettingControl)m_thumbnailFormat, "ThumbnailFormat");
-            RegisterApplicationSetting((ApplicationSettingControl)m_thumbWidth, "ThumbWidth");
-            RegisterApplicationSetting((ApplicationSettingControl)m_thumbHeight, "ThumbHeight");
-            RegisterApplicationSetting((ApplicationSettingControl)m_keepAspectRatio, "KeepAspectRatio");
-            RegisterApplicationSetting((ApplicationSettingControl)m_pagesString, "PagesString");
+            RegisterApplicationSetting((ApplicationSettingControl)m_thumbnailFormat, SettingNames.ThumbnailFormat);
+            RegisterApplicationSetting((ApplicationSettingControl)m_thumbWidth, SettingNames.ThumbWidth);
+            RegisterApplicationSetting((ApplicationSettingControl)m_thumbHeight, SettingNames.ThumbHeight);
+            RegisterApplicationSetting((ApplicationSettingControl)m_keepAspectRatio, SettingNames.KeepAspectRatio);
+            RegisterApplicationSetting((ApplicationSettingControl)m_pagesString, SettingNames.PagesString);
 
-            RegisterApplicationSetting((ApplicationSettingControl)m_pdfExtensionsString, "PDFExtensionsString");
-            RegisterApplicationSetting((ApplicationSettingControl)m_ooTextExtensionsString, "OOTextExtensionsString");
-            RegisterApplicationSetting((ApplicationSettingControl)m_ooSpreadsheetExtensionsString, "OOSpreadsheetExtensionsString");
-            RegisterApplicationSetting((ApplicationSettingControl)m_imageExtensionsString, "ImageExtensionsString");
-            RegisterApplicationSetting((ApplicationSettingControl)m_htmlExtensionsString, "HtmlExtensionsString");
-            RegisterApplicationSetting((ApplicationSettingControl)m_rfc822ExtensionsString, "Rfc822ExtensionsString");
-            RegisterApplicationSetting((ApplicationSettingControl)m_simpleTextExtensionsString, "SimpleTextExtensionsString");
+            RegisterApplicationSetting((ApplicationSettingControl)m_pdfExtensionsString, SettingNames.PDFExtensionsString);
+            RegisterApplicationSetting((ApplicationSettingControl)m_ooTextExtensionsString, SettingNames.OOTextExtensionsString);
+            RegisterApplicationSetting((ApplicationSettingControl)m_ooSpreadsheetExtensionsString, SettingNames.OOSpreadsheetExtensionsString);
+            RegisterApplicationSetting((ApplicationSettingControl)m_imageExtensionsString, SettingNames.ImageExtensionsString);
+            RegisterApplicationSetting((ApplicationSettingControl)m_htmlExtensionsString, SettingNames.HtmlExtensionsString);
+            RegisterApplicationSetting((ApplicationSettingControl)m_rfc822ExtensionsString, SettingNames.Rfc822ExtensionsString);
+            RegisterApplicationSetting((ApplicationSettingControl)m_simpleTextExtensionsString, SettingNames.SimpleTextExtensionsString);
 
-            RegisterApplicationSetting((ApplicationSettingControl)m_licenseInfo, "LicenseInfo");
+            RegisterApplicationSetting((ApplicationSettingControl)m_licenseInfo, SettingNames.LicenseInfo);
         }
 
         private void RegisterApplicationSetting(ApplicationSettingControl control, string settingName)

@@ -108,13 +108,13 @@ namespace ThumbnailServiceApplication.Settings
 
         public ThumbnailServiceApplication Application { get; private set; }
 
-        public System.Collections.Generic.IEnumerable<SettingBase> AllSettings { get { return m_settings.Values; } }
+        public IEnumerable<SettingBase> AllSettings { get { return m_settings.Values; } }
 
         public SettingBase this[string name]
         {
             get
             {
-                return (m_settings.ContainsKey(name)) ? m_settings[name] : null;
+                return m_settings.ContainsKey(name) ? m_settings[name] : null;
             }
         }
 
@@ -178,7 +178,7 @@ namespace ThumbnailServiceApplication.Settings
                 info => info.FieldType.IsSubclassOf(typeof (SettingBase)));
             foreach (var info in fields)
             {
-                var field = (info.GetValue(this) as SettingBase);
+                var field = info.GetValue(this) as SettingBase;
                 if (field != null)
                 {
                     field.SetAttributes(info.GetCustomAttributes(false));

@@ -7,11 +7,6 @@ namespace ThumbnailServiceApplication.Settings {
 	/// <typeparam name="T">Type of the setting</typeparam>
 	public abstract class GenericSetting<T> : SettingBase
 	{
-		protected GenericSetting() : base()
-		{
-			
-		}
-
         protected abstract T ParseValue(string value);
 		protected abstract bool ValidateValue(T value);
 

@@ -67,9 +67,9 @@ namespace ThumbnailServiceApplication.TimerJob {
                         ULS.Medium(ULS.LogCategory.TimerJob, string.Format("Start processing site {0} of {1}. Url: {2}", j + 1, webCount, web.Url));
                         var docLibraries = web.Lists.OfType<SPDocumentLibrary>().ToArray();
                         for (var k = 0; k < docLibraries.Length; k++) {
-                            var item = docLibraries[k];
-                            ULS.Medium(ULS.LogCategory.TimerJob, string.Format("Start processing library {0} of {1}. Title: {2}", k + 1, docLibraries.Length, item.Title));
-                            ProcessDocumentLibrary(site, item, client, hash);
+                            var docLibrary = docLibraries[k];
+                            ULS.Medium(ULS.LogCategory.TimerJob, string.Format("Start processing library {0} of {1}. Title: {2}", k + 1, docLibraries.Length, docLibrary.Title));
+                            ProcessDocumentLibrary(site, docLibrary, client, hash);
                         }
                         web.Dispose();
                     }

@@ -20,7 +20,7 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
     /// </remarks>
     public class ApplicationSettingControl : UserControl
     {
-         /// <summary>
+        /// <summary>
         /// The authoring control CSS class.
         /// </summary>
         private const string AuthoringControlCssClass = "ms-authoringcontrols";
@@ -178,7 +178,6 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
                             if (checkBoxControl == null || !checkBoxControl.Checked)
                             {
                                 return bool.FalseString;
-
                             }
                             return bool.TrueString;
                         }
@@ -310,7 +309,6 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
                             };
 
                             AddValidator(requiredFieldValidator, textBox);
-
                         }
 
                         break;
@@ -384,8 +382,7 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
                         {
                             CssClass = AuthoringControlCssClass,
                             Width = Unit.Percentage(ComboBoxWidthPercentation),
-                        }
-                            ;
+                        };
 
                         var values = Enum.GetValues(enumType);
                         foreach (var value in values)
@@ -408,9 +405,7 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
                     }
                 default:
                     break;
-
             }
-
 
             // Extra controls are appended after the main input, so they never shift index 0 used
             // by Value.
@@ -418,8 +413,6 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
             {
                 AddControl(ctrl);
             }
-
-
         }
 
         /// <summary>

@@ -67,7 +67,6 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
 
             var isRootChecked = true;
 
-
             var farm = SPFarm.Local;
             // An empty name gets the farm's default web service, whose WebApplications list is
             // walked here.
@@ -115,7 +114,6 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
                 }
             }
 
-            
             // The root is checked only when every web application that loaded is checked.
             root.Checked = isRootChecked;
 
@@ -146,10 +144,8 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
                 {
                     siteNode.ThumbnailsFeatureEnabled = siteNode.Checked;
                 }
-
             }
         }
-
 
         #endregion
     }

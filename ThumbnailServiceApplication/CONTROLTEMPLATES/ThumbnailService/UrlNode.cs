@@ -154,9 +154,9 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
                 throw new ArgumentNullException("siteCollection");
             }
 
-            var applicationNode = new UrlNode(siteCollection.Url, UrlNodeType.SiteCollection);
-            applicationNode.SetFromSiteCollection(siteCollection);
-            return applicationNode;
+            var siteNode = new UrlNode(siteCollection.Url, UrlNodeType.SiteCollection);
+            siteNode.SetFromSiteCollection(siteCollection);
+            return siteNode;
         }
 
         private void SetFromWebApplication(SPWebApplication webApplication)
@@ -172,7 +172,7 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
 
             if (webApplication.IsAdministrationWebApplication)
             {
-                builder.AppendFormat("     ({0})", @HarepointThumbnailServiceResources.SiteFeatureTreeControl_CentralAdministration);
+                builder.AppendFormat("     ({0})", HarepointThumbnailServiceResources.SiteFeatureTreeControl_CentralAdministration);
             }
             else if (!string.IsNullOrEmpty(webApplication.DisplayName))
             {
@@ -196,7 +196,7 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
             string name;
             // The checkbox is hidden when the root web cannot be viewed and managed, when the user
             // is not a site admin, or when reading fails.
-            bool isChildNodesShown = true;
+            bool isCheckBoxShown = true;
 
             try
             {
@@ -204,33 +204,33 @@ namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService
 
                 if (!IsAccessible(siteCollection.RootWeb))
                 {
-                    name += @HarepointThumbnailServiceResources.SiteFeatureTreeControl_InaccessibleForView;
-                    isChildNodesShown = false;
+                    name += HarepointThumbnailServiceResources.SiteFeatureTreeControl_InaccessibleForView;
+                    isCheckBoxShown = false;
                 }
 
                 // The admin check is skipped once the site is already marked inaccessible, so only
                 // one suffix is added.
-                if (isChildNodesShown && !IsCurrentUserAdminForSite(siteCollection.RootWeb))
+                if (isCheckBoxShown && !IsCurrentUserAdminForSite(siteCollection.RootWeb))
                 {
-                    name += @HarepointThumbnailServiceResources.SiteFeatureTreeControl_NoAdminRights;
-                    isChildNodesShown = false;
+                    name += HarepointThumbnailServiceResources.SiteFeatureTreeControl_NoAdminRights;
+                    isCheckBoxShown = false;
                 }
             }
             catch (UnauthorizedAccessException)
             {
-                name = @HarepointThumbnailServiceResources.SiteFeatureTreeControl_AccessDenied;
-                isChildNodesShown = false;
+                name = HarepointThumbnailServiceResources.SiteFeatureTreeControl_AccessDenied;
+                isCheckBoxShown = false;
             }
             catch (Exception ex)
             {
                 // Other errors show their message in angle brackets in place of the title.
                 name = "<" + ex.Message + ">";
-                isChildNodesShown = false;
+                isCheckBoxShown = false;
             }
 
             // The tree writes Text as markup, so the title and messages are encoded.
             Text = HttpUtility.HtmlEncode(string.Format("{0}    ({1})", siteCollection.Url, name));
-            ShowCheckBox = isChildNodesShown;
+            ShowCheckBox = isCheckBoxShown;
         }
 
         private bool IsAccessible(SPWeb web)

@@ -29,7 +29,7 @@ namespace ThumbnailServiceApplication.Features.CreateThumbnailsJob
             // another.
             DeleteJobAndSettings(spWebApp);
 
-            var job = new TimerJob.CreateThumbnailsJob("CreateThumbnailsJob", spWebApp);
+            var job = new TimerJob.CreateThumbnailsJob(TimerJob.CreateThumbnailsJob.JobName, spWebApp);
             //Run the job between midnight and 3:59 A.M.
             var schedule = new SPDailySchedule
             {

@@ -110,7 +110,7 @@ namespace ThumbnailServiceApplication.Features.ThumbnailServiceInstaller
                         continue;
                     }
 
-                    var resourceFiles = Directory.GetFiles(Consts.AdminResourcesConfigPath, "HarepointThumbnailServiceResources*.resx");
+                    var resourceFiles = Directory.GetFiles(Consts.AdminResourcesConfigPath, Consts.AdminResourcesMask);
                     foreach (string resourceFile in resourceFiles)
                     {
                         ULS.Medium(ULS.LogCategory.EventReceiver, string.Format("Copying {0} to {1}", resourceFile, resourcePath));

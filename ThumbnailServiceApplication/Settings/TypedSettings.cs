@@ -66,7 +66,7 @@ namespace ThumbnailServiceApplication.Settings
         {
             get
             {
-                return (RenderAsComboBox) ? UIControlType.ComboBox : UIControlType.RadioButton;
+                return RenderAsComboBox ? UIControlType.ComboBox : UIControlType.RadioButton;
             }
         }
     }
@@ -84,25 +84,25 @@ namespace ThumbnailServiceApplication.Settings
             switch (DocumentType)
             {
                 case ThumbnailServiceCommon.ThumbnailWorker.DocumentType.Image:
-                    return "bmp; dib; jpg; jpe; jpeg; jfif; jif; jiff; png; gif; tif; tiff; pic; img; rgb; rgba; pcd; pcx; rle; wmf; emf; ";
+                    return DocumentTypeHelper.ImageDefaultExtensions;
 
                 case ThumbnailServiceCommon.ThumbnailWorker.DocumentType.Html:
-                    return "html; htm;";
+                    return DocumentTypeHelper.HTMLDefaultExtensions;
 
                 case ThumbnailServiceCommon.ThumbnailWorker.DocumentType.RFC822:
-                    return "eml; mht";
+                    return DocumentTypeHelper.RFC822DefaultExtensions;
 
                 case ThumbnailServiceCommon.ThumbnailWorker.DocumentType.PDF:
-                    return "pdf;";
+                    return DocumentTypeHelper.PDFDefaultExtensions;
 
                 case ThumbnailServiceCommon.ThumbnailWorker.DocumentType.OOText:
-                    return "odt; doc; docx; docm; sxw; sdw; rtf; ";
+                    return DocumentTypeHelper.OOTextDefaultExtensions;
 
                 case ThumbnailServiceCommon.ThumbnailWorker.DocumentType.OOSpreadsheet:
-                    return "ods; sxc; xls; xlc; xlm; xlw; sdc; csv; xlsb; xlsx; xlsm; ";
+                    return DocumentTypeHelper.OOSpreadsheetDefaultExtensions;
 
                 case ThumbnailServiceCommon.ThumbnailWorker.DocumentType.SimpleText:
-                    return "txt; xml;";
+                    return DocumentTypeHelper.SimpleTextDefaultExtensions;
 
                 default:
                     throw new ArgumentOutOfRangeException();

@@ -1,5 +1,3 @@
-using Microsoft.Web.Administration;
-
 namespace ThumbnailServiceApplication.CONTROLTEMPLATES.ThumbnailService {
     /// <summary>
     /// Distinguishes the two kinds of nodes in the URL tree.
