@@ -47,13 +47,11 @@ namespace CyriRel
 
                 if (httpApplication != null)
                 {
-                    var ctx = ((HttpApplication)sender);
-
-                    var url = ctx.Request.Url.AbsoluteUri.ToLower();
+                    var url = httpApplication.Request.Url.AbsoluteUri.ToLower();
 
                     if (url.EndsWith(".asmx") || url.Contains("owssvr.dll")) return;
 
-                    var page = ctx.Context.Handler as Page;
+                    var page = httpApplication.Context.Handler as Page;
 
                     if (page != null)
                         page.PreRender += new EventHandler(OnPreRender);
@@ -67,12 +65,9 @@ namespace CyriRel
 
         void OnPreRender(object sender, EventArgs args)
         {
-            SPSecurity.CodeToRunElevated codeToRunElevated = null;
-
             try
             {
-                if (codeToRunElevated == null)
-                    codeToRunElevated = new SPSecurity.CodeToRunElevated(() =>
+                var codeToRunElevated = new SPSecurity.CodeToRunElevated(() =>
                     {
                         try
                         {
@@ -107,23 +102,18 @@ namespace CyriRel
                                 var urlLower = url.ToLower();
                                 var pageParamsDict = My.Shared.GetPageParams(request);
 
-                                var isSharepoint14 = true;
-
-                                var spSiteId = Guid.Empty;
-                                var spWebId = Guid.Empty;
-
                                 if (SPContext.Current == null) return;
 
-                                spSiteId = SPContext.Current.Site.ID;
-                                spWebId = SPContext.Current.Web.ID;
+                                var spSiteId = SPContext.Current.Site.ID;
+                                var spWebId = SPContext.Current.Web.ID;
 
                                 SPSite spSite; SPWeb spWeb;
 
                                 My.Shared.GetSiteAndWeb(spSiteId, spWebId, out spSite, out spWeb);
 
-                                if (spSite == null || spWeb == null) throw (new Exception("spSite == null || spWeb == null"));
+                                if (spSite == null || spWeb == null) throw new Exception("spSite == null || spWeb == null");
 
-                                isSharepoint14 = My.Shared.GetSharepointUIVersion(spSite) == 14;
+                                var isSharepoint14 = My.Shared.GetSharepointUIVersion(spSite) == 14;
 
                                 if (spForm != null)
                                 {
@@ -131,7 +121,7 @@ namespace CyriRel
                                     if (isSharepoint14)
                                     {
                                         #region NewDocumentLibrary
-                                        if (pageParamsDict.Keys.Contains("InitialTabId") && pageParamsDict.Keys.Contains("VisibilityContext") && !pageParamsDict.Keys.Contains("ZENTETRACustomAction"))
+                                        if (pageParamsDict.Keys.Contains("InitialTabId") && pageParamsDict.Keys.Contains("VisibilityContext") && !pageParamsDict.Keys.Contains(My.Consts.PageParametersNames.mMenuParamAction))
                                             try
                                             {
                                                 var relativeUrl = My.Shared.GetRelativeUrlFromAbsoluteUrl(url, spWeb);
@@ -144,7 +134,7 @@ namespace CyriRel
                                                 {
                                                     var spList = My.Shared.GetList(spWeb, urlPartByList);
 
-                                                    if (spList.Fields.Cast<SPField>().Select(it => it.StaticName).Contains("CyriRel"))
+                                                    if (spList.Fields.Cast<SPField>().Select(it => it.StaticName).Contains(My.Consts.mFieldName))
                                                     {
                                                         System.Threading.Thread.Sleep(millisecondsTimeout: 1000);
                                                         page.Response.Redirect(url + "&ZENTETRACustomAction=true", false);
@@ -172,7 +162,7 @@ namespace CyriRel
                                             {
                                                 // Read through the context web, with the visitor's own rights, not the elevated web.
                                                 var listsAndItemsArr = My.Shared.GetLists(SPContext.Current.Web)
-                                                    .Where(spList => spList.Fields.ContainsFieldWithStaticName("CyriRel"))
+                                                    .Where(spList => spList.Fields.ContainsFieldWithStaticName(My.Consts.mFieldName))
                                                     .Select(spList => new { spList = spList, listGuid = spList.ID.ToString("B").ToUpper() })
                                                     .Select(e => new { spList = e.spList, listGuid = e.listGuid, listTitle = e.spList.Title })
                                                     .Select(e => new { spList = e.spList, listGuid = e.listGuid, listTitle = e.listTitle, defaultEditFormUrl = e.spList.DefaultEditFormUrl })
@@ -183,7 +173,7 @@ namespace CyriRel
                                                         listItemsInfo = My.Shared.GetListItems(e.spList)
                                                             .Select(spListItem => new { spListItem = spListItem, listItemId = My.Shared.ToString(spListItem.ID) })
                                                             .Select(it => new { spListItem = it.spListItem, listItemId = it.listItemId, listItemContentTypeId = My.Shared.ToString(it.spListItem.ContentTypeId) })
-                                                            .Select(it => new { spListItem = it.spListItem, listItemId = it.listItemId, listItemContentTypeId = it.listItemContentTypeId, listItemValue = My.Shared.ToString(it.spListItem["CyriRel"]) })
+                                                            .Select(it => new { spListItem = it.spListItem, listItemId = it.listItemId, listItemContentTypeId = it.listItemContentTypeId, listItemValue = My.Shared.ToString(it.spListItem[My.Consts.mFieldName]) })
                                                             .Select(it => new { spListItem = it.spListItem, listItemId = it.listItemId, listItemContentTypeId = it.listItemContentTypeId, listItemValue = it.listItemValue, docIconType = My.Shared.ToString(it.spListItem["File_x0020_Type"]) })
                                                             .Select(it => new { listItemId = it.listItemId, listItemContentTypeId = it.listItemContentTypeId, listItemValue = it.listItemValue, docIconType = it.docIconType })
                                                             .ToArray(),
@@ -275,8 +265,7 @@ namespace CyriRel
             {
                 var control = new FieldControl();
                 control.FieldName = InternalName;
-                var fieldControl = control;
-                return (fieldControl);
+                return control;
             }
         }
 

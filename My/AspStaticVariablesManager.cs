@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using My;
 using System.Collections.Generic;
 using System.Web.UI;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using My;
 using System.Text;
 using System.Web.UI;
 

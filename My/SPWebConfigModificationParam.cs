@@ -1,6 +1,5 @@
 using System;
 using Microsoft.SharePoint.Administration;
-using My;
 
 namespace My
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Web.UI;
-using My;
 namespace My
 {
     /// <summary>

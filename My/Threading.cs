@@ -36,7 +36,7 @@ namespace My
         /// </summary>
         public static Exception TryUpdate(Action codeToRun)
         {
-            int errorsCountDelete = 0;
+            int conflictsCount = 0;
             while (true)
             {
                 try
@@ -48,8 +48,8 @@ namespace My
                     if (ex.Message.ToLower().Contains("conflict"))
                     {
                         Thread.Sleep(100);
-                        errorsCountDelete += 1;
-                        if (errorsCountDelete > 10)
+                        conflictsCount += 1;
+                        if (conflictsCount > 10)
                         {
                             return ex;
                         }
@@ -111,18 +111,15 @@ namespace My
             {
                 SPWeb spWeb = spList.ParentWeb;
                 SPSite spSite = spWeb.Site;
-                Guid webUUID = spSite.ID;
+                Guid siteGuid = spSite.ID;
                 Guid webGuid = spWeb.ID;
                 string listTitle = spList.Title;
 
-                int spListItemId = ItemAdd(webUUID, webGuid, listTitle, funcUpdateItem);
-                SPListItem result = null;
+                int spListItemId = ItemAdd(siteGuid, webGuid, listTitle, funcUpdateItem);
                 // The site and web opened here hold the returned item, so they are queued for
                 // SiteAndWebDispose.Dispose of this thread, not disposed in this method.
-                Shared.GetSiteAndWeb(webUUID, webGuid, out spSite, out spWeb);
-                result = Shared.GetListItem(Shared.GetList(spWeb, listTitle), spListItemId);
-
-                return result;
+                Shared.GetSiteAndWeb(siteGuid, webGuid, out spSite, out spWeb);
+                return Shared.GetListItem(Shared.GetList(spWeb, listTitle), spListItemId);
             }
 
             /// <summary>
@@ -197,11 +194,11 @@ namespace My
 
             public static void ItemUpdate(ref SPListItem spListItem, ValuesGroup<string, object>[] fields)
             {
-                ItemUpdate(ref spListItem, delegate(SPListItem spListItem3)
+                ItemUpdate(ref spListItem, delegate(SPListItem item)
                 {
                     for (int i = 0; i < fields.Length; i++)
                     {
-                        spListItem3[fields[i].mVal1] = fields[i].mVal2;
+                        item[fields[i].mVal1] = fields[i].mVal2;
                     }
                 });
             }
@@ -215,14 +212,14 @@ namespace My
                 SPList spList = spListItem.ParentList;
                 SPWeb spWeb = spList.ParentWeb;
                 SPSite spSite = spWeb.Site;
-                Guid webUUID = spSite.ID;
+                Guid siteGuid = spSite.ID;
                 Guid webGuid = spWeb.ID;
                 string listTitle = spList.Title;
                 int listItemId = spListItem.ID;
 
-                ItemUpdate(webUUID, webGuid, listTitle, listItemId, funcUpdateItem);
+                ItemUpdate(siteGuid, webGuid, listTitle, listItemId, funcUpdateItem);
                 // Queued for SiteAndWebDispose.Dispose of this thread, as the reloaded item lives on them.
-                Shared.GetSiteAndWeb(webUUID, webGuid, out spSite, out spWeb);
+                Shared.GetSiteAndWeb(siteGuid, webGuid, out spSite, out spWeb);
                 spListItem = Shared.GetListItem(Shared.GetList(spWeb, listTitle), listItemId);
             }
 

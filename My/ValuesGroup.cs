@@ -1,4 +1,3 @@
-using My;
 namespace My
 {
     public class ValuesGroup<T1>

@@ -1,5 +1,4 @@
 using Microsoft.SharePoint.Workflow;
-using My;
 
 namespace My
 {
@@ -20,5 +19,4 @@ namespace My
         public int? mSharepointPeopleGroupId;
         public string mSelectionSet;
     }
-
 }

@@ -14,14 +14,14 @@ namespace CyriRel.EventReceiver
     /// </summary>
     public class EventReceiver : SPListEventReceiver
     {
-       public override void ListAdded(SPListEventProperties properties)
+        public override void ListAdded(SPListEventProperties properties)
         {
             base.ListAdded(properties);
 
             SPWeb spWeb = properties.Web;
             try
             {
-                const string contentTypeId = "0x0101";
+                const string contentTypeId = My.Consts.mContentTypeDocumentGuid;
 
                 // Only document libraries take the column; any other list base type returns before
                 // any elevated work.
@@ -31,7 +31,7 @@ namespace CyriRel.EventReceiver
                 var siteGuid = spWeb.Site.ID;
                 var listGuid = properties.List.ID;
 
-                const string fieldName = "CyriRel";
+                const string fieldName = My.Consts.mFieldName;
 
                 // Elevated code reopens the site and web from the captured IDs, so objects from
                 // the event are not used with raised rights.
@@ -39,7 +39,7 @@ namespace CyriRel.EventReceiver
                 {
                     try
                     {
-                        Func<SPList, SPField[]> funcGetListFields = it3 => it3.Fields.Cast<SPField>().Where(it => it.InternalName == fieldName).ToArray();
+                        Func<SPList, SPField[]> funcGetListFields = list => list.Fields.Cast<SPField>().Where(it => it.InternalName == fieldName).ToArray();
 
                         SPSite spSite;
                         SPWeb spWebRoot;

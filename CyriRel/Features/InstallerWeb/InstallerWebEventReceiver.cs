@@ -54,19 +54,19 @@ namespace CyriRel.Features.InstallerWeb
                 // alternating test file paths by item index.
                 if (My.Consts.mDebug)
                 {
-                    var lists = My.Shared.GetLists(spWebRoot).Where(it => it.Fields.ContainsField("CyriRel")).ToArray();
+                    var lists = My.Shared.GetLists(spWebRoot).Where(it => it.Fields.ContainsField(My.Consts.mFieldName)).ToArray();
                     Array.ForEach(lists, spList =>
                     {
                         var spListItems = My.Shared.GetListItems(spList);
-                        Array.ForEach(spListItems.Select((it3, ind3) => new { it3, ind3 }).ToArray(), pair =>
+                        Array.ForEach(spListItems.Select((item, index) => new { item, index }).ToArray(), pair =>
                         {
-                            var it = pair.it3;
+                            var it = pair.item;
                             My.Threading.List.ItemUpdate(ref it, spListItem =>
                             {
                                 const string fileName = "test";
 
-                                string resDir = "/_layouts/CyriRel/" + fileName + (My.Shared.IsMultiplicity(pair.ind3, 2) ? "3" : "1") + ".txt";
-                                spListItem["CyriRel"] = resDir;
+                                string resDir = "/_layouts/CyriRel/" + fileName + (My.Shared.IsMultiplicity(pair.index, 2) ? "3" : "1") + ".txt";
+                                spListItem[My.Consts.mFieldName] = resDir;
                             });
                         });
                     });
@@ -84,9 +84,9 @@ namespace CyriRel.Features.InstallerWeb
         {
             //// musi byc w tej kolejności jest blad w polach
             var actions = new Action[] {
-                () => WebGroupAddDelete(spSite, spWebRoot, "CyriRel", isAdd),
-                () => WebColumnAddDelete(spSite, spWebRoot, "CyriRel", "CyriRel", "CyriRel", "CyriRel", isAdd),
-                () => ContentTypeColumnLinkAddDelete(spSite, spWebRoot, "0x0101", "CyriRel", "CyriRel", isAdd),
+                () => WebGroupAddDelete(spSite, spWebRoot, My.Consts.mFieldGroupName, isAdd),
+                () => WebColumnAddDelete(spSite, spWebRoot, My.Consts.mFieldName, My.Consts.mFieldDisplayName, My.Consts.mFieldType, My.Consts.mFieldGroupName, isAdd),
+                () => ContentTypeColumnLinkAddDelete(spSite, spWebRoot, My.Consts.mContentTypeDocumentGuid, My.Consts.mFieldName, My.Consts.mFieldType, isAdd),
             };
 
             // Adding runs group, column, then content type link; removing runs the same steps in
@@ -145,7 +145,7 @@ namespace CyriRel.Features.InstallerWeb
             var spContentType = spWebRoot.ContentTypes.Cast<SPContentType>().SingleOrDefault(it => it.Id.ToString() == contentTypeId);
 
             // remowe paneli z wszystkich content type w całej kolekcji
-            Func<SPWeb, SPList[]> funcGetListsWithCurrentContentType = spWeb2 => My.Shared.GetLists(spWeb2).Where(it => My.Shared.GetListFields(it).Select(it3 => it3.TypeAsString).Contains(fieldType)).ToArray();
+            Func<SPWeb, SPList[]> funcGetListsWithCurrentContentType = web => My.Shared.GetLists(web).Where(it => My.Shared.GetListFields(it).Select(field => field.TypeAsString).Contains(fieldType)).ToArray();
 
             // Removes every list column of this field type, first from all views, then from the
             // lists, in every web of the site collection, before the content type link is changed.

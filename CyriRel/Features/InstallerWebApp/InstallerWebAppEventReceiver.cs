@@ -66,13 +66,13 @@ namespace CyriRel.Features.InstallerWebApp
             // even when the module was not registered or removed.
             try
             {
-                SPWebApplication[] webApplications1 = { spWebApplication };
-                SPWebApplication[] webApplications2;
+                SPWebApplication[] spWebApplications = { spWebApplication };
+                SPWebApplication[] spWebApplicationsChanged;
                 // Passing isActivate selects install versus uninstall of CyriRelHttpModule for
                 // this single web application; the out array is received but not used here.
-                My.Shared.HttpModuleInstallOrUninstall(webApplications1,
+                My.Shared.HttpModuleInstallOrUninstall(spWebApplications,
                     new[] { typeof(CyriRelHttpModule) },
-                    isActivate, out webApplications2);
+                    isActivate, out spWebApplicationsChanged);
             }
             catch (Exception ex)
             {

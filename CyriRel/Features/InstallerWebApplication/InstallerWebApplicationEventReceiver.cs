@@ -39,11 +39,11 @@ namespace CyriRel.Features.InstallerWebApplication
 
             try
             {
-                SPWebApplication[] spWebApplicationClearAll;
+                SPWebApplication[] spWebApplicationsChanged;
                 // The same call registers the HTTP module on activation and removes it on
                 // deactivation, depending on isActivate. The list of applications it returns is
                 // not used here.
-                My.Shared.HttpModuleInstallOrUninstall(new[] { spWebApplication }, new Type[] { typeof(CyriRelHttpModule) }, isActivate, out spWebApplicationClearAll);
+                My.Shared.HttpModuleInstallOrUninstall(new[] { spWebApplication }, new Type[] { typeof(CyriRelHttpModule) }, isActivate, out spWebApplicationsChanged);
             }
             catch (Exception exc)
             {

@@ -29,9 +29,9 @@ namespace CyriRel.WebParts.ZENTETRASearch
 				SPWeb spWeb = SPContext.Current.Web;
 
 				StringWriter sw = new StringWriter();
-				HtmlTextWriter hW = new HtmlTextWriter(sw);
+				HtmlTextWriter htmlWriter = new HtmlTextWriter(sw);
 
-				base.RenderWebPart(hW);
+				base.RenderWebPart(htmlWriter);
 
 				string content = sw.GetStringBuilder().ToString();
 
@@ -62,8 +62,8 @@ namespace CyriRel.WebParts.ZENTETRASearch
 							 }
 							 where elementWithInfo.elementNumber > 0
 							 group elementWithInfo by elementWithInfo.elementNumber into it
-							 let elementIcon = it.Single(it3 => it3.isIcon).element.Elements().First()
-							 let elementTitle = it.Single(it3 => !it3.isIcon).element.Elements().First().Elements().First()
+							 let elementIcon = it.Single(info => info.isIcon).element.Elements().First()
+							 let elementTitle = it.Single(info => !info.isIcon).element.Elements().First().Elements().First()
 							 where elementIcon.Attribute("alt").Value == "List Item"
 							 let listItemUrl = elementTitle.Attribute("href").Value
 							 where listItemUrl.Contains("?") && listItemUrl.Contains("ID=")
@@ -75,12 +75,12 @@ namespace CyriRel.WebParts.ZENTETRASearch
 										   where listItemUrlLower.Contains(defaultEditFormUrl) || listItemUrlLower.Contains(defaultDisplayFormUrl)
 										   select list).FirstOrDefault()
 							 where spList != null
-							 let itemId = (from it7 in listItemUrl.Split(new string[] { "?" }, StringSplitOptions.None).Last().Split(new string[] { "&" }, StringSplitOptions.None)
-										   let p = it7.Split(new string[] { "=" }, StringSplitOptions.None)
+							 let itemId = (from parameter in listItemUrl.Split(new string[] { "?" }, StringSplitOptions.None).Last().Split(new string[] { "&" }, StringSplitOptions.None)
+										   let p = parameter.Split(new string[] { "=" }, StringSplitOptions.None)
 										   where p.Length == 2 && p[0] == "ID"
 										   select My.Shared.TryParse<int>(p[1])).FirstOrDefault()
 							 let spListItem = My.Shared.GetListItem(My.Shared.GetListItems(spList), itemId ?? -1)
-							 where spListItem != null && spListItem.Fields.ContainsField("CyriRel")
+							 where spListItem != null && spListItem.Fields.ContainsField(My.Consts.mFieldName)
 							 select new { listItemUrl = listItemUrl, spList = spList, spListItem = spListItem, elementIcon = elementIcon, elementTitle = elementTitle }).ToArray();
 
 				List<string> scriptsForRows = new List<string>();
@@ -88,7 +88,7 @@ namespace CyriRel.WebParts.ZENTETRASearch
 				int i = 0;
 				Array.ForEach(pairs, pair =>
 				{
-					string previewType = My.Shared.ToString<object>(pair.spListItem["CyriRel"]);
+					string previewType = My.Shared.ToString<object>(pair.spListItem[My.Consts.mFieldName]);
 
 					pair.elementIcon.Parent.Add(new XAttribute("style", "width: 16px;"));
 					// A unique text marker is inserted instead of markup so the row HTML stays out
