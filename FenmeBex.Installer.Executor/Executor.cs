@@ -8,7 +8,6 @@ namespace FenmeBex.Installer.Executor
     using System.Security.Policy;
     using System.Threading;
     using System.Windows.Forms;
-
     using System.Linq;
 
     /// <summary>
@@ -23,10 +22,10 @@ namespace FenmeBex.Installer.Executor
             public const string PreparationStarted = "Preparation Started.";
             public const string CoreAssembly = "Core assembly: {0} (version {1}).";
             public const string DetectionSPVersion = "Detection of the installed SP version...";
-            public const string FoundInstalledSP = "Found installed SfenmeBex. Generation: {0}. Edition: {1}.";
-            public const string UnableToDetermineSPVersionError = "Unable to determine the version of the installed SfenmeBex. (error was occured).";
-            public const string UnableToDetermineSPVersionUnknown = "Unable to determine the version of the installed SfenmeBex (unknown version or SfenmeBex is not installed).";
-            public const string UnknownSPGeneration = "Unknown SfenmeBex generation: {0}.";
+            public const string FoundInstalledSP = "Found installed SharePoint. Generation: {0}. Edition: {1}.";
+            public const string UnableToDetermineSPVersionError = "Unable to determine the version of the installed SharePoint. (error was occured).";
+            public const string UnableToDetermineSPVersionUnknown = "Unable to determine the version of the installed SharePoint (unknown version or SharePoint is not installed).";
+            public const string UnknownSPGeneration = "Unknown SharePoint generation: {0}.";
             public const string LoadingAssembly = "Loading assembly {0}...";
             public const string SearchingIAppFormCreator = "Assembly {0} (version {1}) has been loaded. Searching IAppFormCreator interface...";
             public const string TryCreateMainForm = "Try to create main form using creator type {0}...";
@@ -67,7 +66,7 @@ namespace FenmeBex.Installer.Executor
                 // The user is told first, then the full exception is logged. The message carries
                 // only exc.Message.
                 MessageBox.Show(
-                    string.Format(Resources.StrErrorUnhandledException, Path.GetFileName("installation.log"), Environment.NewLine, exc.Message),
+                    string.Format(Resources.StrErrorUnhandledException, Log.FileName, Environment.NewLine, exc.Message),
                     Resources.StrError, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Log.WriteException(StringConstants.UnableToStartApplication, exc);
                 // Exit raises ApplicationExit, which writes the session-end line and shuts the log

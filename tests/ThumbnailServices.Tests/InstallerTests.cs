@@ -39,12 +39,12 @@ namespace ThumbnailServices.Tests
         public void LoadsTheModuleOfTheInstalledGenerationOrEndsInAMessageAndTheLog()
         {
             string log = Run("15.0");
-            Assert.Contains("Found installed SfenmeBex. Generation: SP2013. Edition: Server.", log);
+            Assert.Contains("Found installed SharePoint. Generation: SP2013. Edition: Server.", log);
             Assert.Contains("Main form has been created.", log);
             Assert.Contains("Session Ended", log);
 
             log = Run(null);
-            Assert.Contains("Unable to determine the version of the installed SfenmeBex (unknown version", log);
+            Assert.Contains("Unable to determine the version of the installed SharePoint (unknown version", log);
             Assert.DoesNotContain("Preparation Completed", log);
 
             log = Run("14.0");
