@@ -24,12 +24,10 @@ namespace ThumbnailWorker
             }
 
             var baseAddress = new Uri(string.Format("net.tcp://localhost:{0}/{1}", Utils.Port, args[0]));
-            var host = new ServiceHost(typeof(ThumbnailWorkerServer), baseAddress);
-
-            try
+            using (var host = new ServiceHost(typeof(ThumbnailWorkerServer), baseAddress))
             {
                 NetTcpBinding binding = new NetTcpBinding("netPipeBinding");
-                host.AddServiceEndpoint(typeof(IThumbnailWorkerContract), binding, "ThumbnailWorker");
+                host.AddServiceEndpoint(typeof(IThumbnailWorkerContract), binding, Utils.AddressName);
 
                 host.Open();
 
@@ -37,11 +35,6 @@ namespace ThumbnailWorker
                 Exited.WaitOne();
 
                 host.Close();
-
-            }
-            finally{
-                // Dispose also runs when Open or binding setup throws.
-                if (host != null) { ((IDisposable)host).Dispose(); }
             }
         }
     }
